@@ -1,0 +1,131 @@
+using Prisatro.Data;
+using System;
+using Prisatro.Data.Files;
+using Prisatro.Tools;
+using System.IO;
+
+
+namespace Prisatro.Job
+{
+   public class GenericFileJob: IJobHandler
+   {
+      public GenericFileJob()
+      {
+      }
+
+      public bool CanExecuteJob(string name, JobAttributes attributes)
+      {
+         return true;
+      }
+
+      public void ExecuteJob(string name, JobAttributes attributes)
+      {
+         switch (name)
+         {
+            case "BeginOpen":
+            {
+               DataElement folder = attributes.GetObject<DataElement>("Base");
+               // If "Base" is already a stream, it is opened itself. Name and Path are checked
+               // only when a new DiskFile has to be made.
+               IDataStream cryptFile = folder as IDataStream;
+
+               if (cryptFile == null)
+               {
+                  if (!(attributes["Name"] is string))
+                     throw new JobException("GenericFileJob-Create-Name is not String");
+
+                  if (!(attributes["Path"] is string))
+                     throw new JobException("GenericFileJob-Create-Path is not String");
+
+                  cryptFile = new DiskFile(attributes.GetString("Name"), attributes.GetString("Path"), (string[])null, folder);
+                  folder.AddChild(cryptFile);
+               }
+
+               cryptFile.Open();
+
+               attributes["Base"] = cryptFile;
+            }
+            break;
+
+            case "BeginCreate":
+            {
+               if (!(attributes["Name"] is string))
+                  throw new JobException("GenericFileJob-Create-Name is not String");
+
+               if (!(attributes["Path"] is string))
+                  throw new JobException("GenericFileJob-Create-Path is not String");
+
+               // Path has already been checked to be a string. The exact value "Memory" selects an
+               // in-memory file instead of a disk file.
+               string path=attributes.GetString("Path","Memory");
+               DataElement folder = attributes.GetObject<DataElement>("Base");
+
+               IDataStream cryptFile;
+               if (path=="Memory")
+                  cryptFile = new MemoryFile(attributes.GetString("Name"), "", null, folder);
+               else
+                  cryptFile = new DiskFile(attributes.GetString("Name"), path, (string[])null,folder);
+
+               // The file is created before it is added, so if Create throws, the folder gets no
+               // child.
+               cryptFile.Create();
+               
+               folder.AddChild(cryptFile);
+               
+               attributes["Base"] = cryptFile;
+            }
+            break;
+
+            // All three names just close the stream that an earlier Begin step left in "Base".
+            case "EndOpen":
+            case "EndCreate":
+            case "Close":
+            {
+               IDataStream cryptFile = attributes.GetObject<IDataStream>("Base");
+
+               cryptFile.Close();
+            }
+            break;
+
+             case "Delete":
+                {
+                    // A file object in "Base" takes priority. A bare path is only a fallback.
+                    if (attributes.ContainsKey("Base"))
+                    {
+                        IDataFile cryptFile = attributes.GetObject<IDataFile>("Base");
+                        cryptFile.Delete();
+                    }
+                    else if (attributes["Path"] is string)
+                    {
+                        // File.Delete does not throw when the file does not exist.
+                        File.Delete(attributes.GetString("Path"));
+                    }
+                    else
+                    {
+                        throw new JobException("GenericFileJob-Delete-Path is not String");
+                    }
+                }
+                break;
+
+             case "Crc32":
+                {
+                    IDataStream cryptFile = attributes.GetObject<IDataStream>("Base");
+
+                    Stream stream = cryptFile.Stream;
+
+                    // Rewinding first makes the checksum cover the whole stream, wherever its
+                    // position was. Rewinding again leaves it at the start for the next step. Both
+                    // need a seekable stream.
+                    stream.Seek(0, SeekOrigin.Begin);
+                    uint crc32 = CRC32.Default.GetFromStream(stream);
+                    stream.Seek(0, SeekOrigin.Begin);
+
+                    cryptFile.SetAttribute("Crc32", crc32);
+                }
+                break;
+
+            default: throw new NotImplementedException(name);
+         }
+      }
+   }
+}
