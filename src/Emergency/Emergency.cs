@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using Prisatro.Data;
 using System.Net;
 using System.Globalization;
+using DataObject = Prisatro.Data.DataObject;
 
 namespace Emergency
 {

@@ -1,9 +1,10 @@
 using System;
 using System.Windows.Forms;
 using System.Threading;
+using Prisatro.Application;
 
 namespace Emergency {
-   public partial class Form1 : Form {
+   public partial class Form1 : Form, ILog {
       private static bool _activity;
       private Thread _activitythread;
 
@@ -203,6 +204,21 @@ namespace Emergency {
                tbLog.ScrollToCaret();
             }
          }
+      }
+      #endregion
+
+      #region ILog
+      public void Log(LogLevel sourceLevel, Exception exception, string logText, params object[] args) {
+         Log(new LogEntry(sourceLevel, exception, logText, args));
+      }
+
+      public void Log(LogEntry logEntry) {
+         string text = (logEntry.Args != null && logEntry.Args.Length > 0) ? string.Format(logEntry.LogText, logEntry.Args) : logEntry.LogText;
+         if (logEntry.Exception != null) {
+            Exception e = logEntry.Exception.GetBaseException();
+            text += " (" + e.GetType().Name + ": " + e.Message + ")";
+         }
+         UpdateLogLine(logEntry.SourceLevel + ": " + text);
       }
       #endregion
 

@@ -52,6 +52,21 @@ namespace Prisatro.Job
             return defaultValue;
         }
 
+        public bool GetBoolean(string key)
+        {
+            return this.GetBoolean(key, false);
+        }
+
+        public string GetString(string key)
+        {
+            return this.GetString(key, null);
+        }
+
+        public T GetObject<T>(string key)
+        {
+            return this.GetObject<T>(key, default(T));
+        }
+
         public T GetObject<T>(string key, T defaultValue)
         {
             if (this.ContainsKey(key))

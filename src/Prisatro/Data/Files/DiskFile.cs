@@ -151,8 +151,7 @@ namespace Prisatro.Data.Files
                 throw new InvalidOperationException("Stream already opened");
             }
 
-            // OpenWrite does not truncate, so shorter new content leaves the old tail in place.
-            stream = fileInfo.OpenWrite();
+            stream = fileInfo.Create();
         }
 
         public void Open()

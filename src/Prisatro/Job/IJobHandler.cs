@@ -1,0 +1,13 @@
+namespace Prisatro.Job
+{
+    /// <summary>
+    /// Runs the steps of one job namespace; JobHandler calls it with the step's local name and
+    /// attributes.
+    /// </summary>
+    public interface IJobHandler
+    {
+        bool CanExecuteJob(string name, JobAttributes attributes);
+
+        void ExecuteJob(string name, JobAttributes attributes);
+    }
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using Prisatro.Application;
+using Prisatro.Data;
+using Prisatro.Job;
+
+namespace Emergency.Tests
+{
+    /// <summary>
+    /// An ILog that keeps the formatted lines.
+    /// </summary>
+    class RecordingLog : ILog
+    {
+        public readonly List<string> Lines = new List<string>();
+
+        public void Log(LogLevel sourceLevel, Exception exception, string logText, params object[] args)
+        {
+            lock (Lines)
+            {
+                Lines.Add((args != null && args.Length > 0) ? string.Format(logText, args) : logText);
+            }
+        }
+
+        public void Log(LogEntry logEntry)
+        {
+            Log(logEntry.SourceLevel, logEntry.Exception, logEntry.LogText, logEntry.Args);
+        }
+    }
+
+    /// <summary>
+    /// Runs job steps the way the program does: a job document whose top element holds the steps.
+    /// </summary>
+    static class Jobs
+    {
+        public const string Namespaces = "xmlns='urn:rensatro:job.v1' xmlns:f='urn:rensatro:genericfile.v1' xmlns:d='urn:rensatro:genericfolder.v1' " +
+            "xmlns:z='urn:rensatro:ziparchive.v1' xmlns:c='urn:rensatro:cryptfile.v1' xmlns:w='urn:rensatro:webrequest.v1' xmlns:m='urn:rensatro:mqtt.v1'";
+
+        public static int Run(string steps, IDataElement workspace, JobHandler handler)
+        {
+            XmlDocument job = new XmlDocument();
+            job.LoadXml("<Job " + Namespaces + ">" + steps + "</Job>");
+            return handler.RunJob(new DataNavigator(workspace), job.DocumentElement.CreateNavigator());
+        }
+
+        public static int Run(string steps, IDataElement workspace, RecordingLog log)
+        {
+            return Run(steps, workspace, new JobHandler(log));
+        }
+    }
+
+    /// <summary>
+    /// A fresh folder under the system's temp folder, removed afterwards.
+    /// </summary>
+    class TempFolder : IDisposable
+    {
+        public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "emergency-test-" + Guid.NewGuid().ToString("N"));
+
+        public TempFolder()
+        {
+            Directory.CreateDirectory(Path);
+        }
+
+        public string File(string name, string content)
+        {
+            string path = System.IO.Path.Combine(Path, name);
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+            System.IO.File.WriteAllText(path, content);
+            return path;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Path, true);
+        }
+    }
+}
