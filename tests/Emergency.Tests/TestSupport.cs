@@ -6,6 +6,9 @@ using Prisatro.Application;
 using Prisatro.Data;
 using Prisatro.Job;
 
+// The tests share the machine's folders, the broker and static state of the program.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Emergency.Tests
 {
     /// <summary>
