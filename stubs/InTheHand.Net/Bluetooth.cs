@@ -267,21 +267,18 @@ namespace InTheHand.Net.Sockets
 {
     public class BluetoothDeviceInfo
     {
+        /// <summary>
+        /// The name is read once, as a stack reads it on inquiry; the other members ask the radio.
+        /// </summary>
         public BluetoothDeviceInfo(BluetoothAddress address)
         {
             DeviceAddress = address;
+            string[] record = Simulation.Find(address);
+            DeviceName = (record != null) ? record[2] : address.ToString();
         }
 
         public BluetoothAddress DeviceAddress { get; private set; }
-
-        public string DeviceName
-        {
-            get
-            {
-                string[] record = Simulation.Find(DeviceAddress);
-                return (record != null) ? record[2] : DeviceAddress.ToString();
-            }
-        }
+        public string DeviceName { get; private set; }
 
         public bool Authenticated
         {
