@@ -540,7 +540,7 @@ namespace Emergency
         private static long GetPartsize(long freeSpace, int spareSpacePercent, long preferredSize)
         {
             // Include x% of the datamass as spare space
-            long avail = spareSpacePercent==0 ? freeSpace : freeSpace * (1 - 1/spareSpacePercent);
+            long avail = freeSpace * (100 - spareSpacePercent) / 100;
 
             // Calculate Partsize
             while (avail >= preferredSize)

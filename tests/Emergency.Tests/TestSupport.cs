@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using System.Xml;
 using Prisatro.Application;
 using Prisatro.Data;
@@ -76,6 +80,47 @@ namespace Emergency.Tests
         public void Dispose()
         {
             Directory.Delete(Path, true);
+        }
+    }
+
+    /// <summary>
+    /// Answers the program's message boxes as a user would, and keeps their texts.
+    /// </summary>
+    class MessageBoxes : IDisposable
+    {
+        public readonly List<string> Texts = new List<string>();
+        private readonly DialogResult answer;
+        private readonly Thread answering;
+        private volatile bool running = true;
+
+        public MessageBoxes(DialogResult answer)
+        {
+            this.answer = answer;
+            answering = new Thread(Answer);
+            answering.IsBackground = true;
+            answering.Start();
+        }
+
+        private void Answer()
+        {
+            while (running)
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToArray())
+                {
+                    box.Invoke(new MethodInvoker(() =>
+                    {
+                        Texts.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+                        box.DialogResult = (box.Text.Length > 0) ? answer : DialogResult.OK;
+                    }));
+                }
+                Thread.Sleep(100);
+            }
+        }
+
+        public void Dispose()
+        {
+            running = false;
+            answering.Join();
         }
     }
 }
