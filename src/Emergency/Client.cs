@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml.XPath;
 using Device;
 using MQTTnet;
 using MQTTnet.Client;
@@ -100,7 +101,7 @@ namespace Emergency {
       /// </summary>
       internal static int RunRemoteJob(Emergency emergency, ILog log) {
          XmlConfig config = new XmlConfig();
-         config.Load(typeof(Client).Assembly.Location + ".config");
+         config.Load(new Uri(typeof(Client).Assembly.CodeBase).LocalPath + ".config");
          IMqttClient mqttClient = new MqttFactory().CreateMqttClient();
          MqttClientOptions options = new MqttClientOptionsBuilder()
             .WithTcpServer(config.Get("emergency/remoteJob/BrokerHost"), config.GetInt("emergency/remoteJob/BrokerPort"))
@@ -113,10 +114,12 @@ namespace Emergency {
             jobHandler.Handler.Add("urn:rensatro:mqtt.v1", new MqttJob(mqttClient));
             MqttSubscriberNavigator remoteJob = new MqttSubscriberNavigator(mqttClient);
             try {
-               // The first move seeds the cache at the job's root, the second reaches its top element.
+               // The first move seeds the cache at the job's root, the next ones reach its top element.
                CachedNavigator job = new CachedNavigator(remoteJob);
                job.MoveToParent();
                job.MoveToFirstChild();
+               while (job.NodeType != XPathNodeType.Element && job.MoveToNext()) {
+               }
                return jobHandler.RunJob(new DataNavigator(emergency.Device.Parent), job);
             } finally {
                remoteJob.End();

@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Threading;
+using MQTTnet;
+using MQTTnet.Client;
+using MQTTnet.Protocol;
+using Xunit;
+
+namespace Emergency.Tests
+{
+    /// <summary>
+    /// Remote jobs through mosquitto on 127.0.0.1:1883 and the job server's stand-in.
+    /// </summary>
+    public class RemoteJobTests
+    {
+        [Fact]
+        public void RemoteJobRunsAgainstTheDevice()
+        {
+            using (TempFolder tmp = new TempFolder())
+            {
+                string services = tmp.File("services.txt", "ITSyncTest;Stopped;Manual\nOther;Stopped;Manual\n");
+                tmp.File("job.xml",
+                    "<Job " + Jobs.Namespaces + " xmlns:s='urn:rensatro:service.v1'>" +
+                    "<Log Format='serial {1}' A1='xs:/Device/@Serialnumber' />" +
+                    "<While Test='xe:count(/Device[@Round]) = 0'><Log Format='round' /><Set Source='xs:/Device' Name='Round' Value='1' /></While>" +
+                    "<s:Start Base='xs:/Services/ITSyncTest' />" +
+                    "<Quit UI='true' />" +
+                    "</Job>");
+                Environment.SetEnvironmentVariable("SERVICES_FILE", services);
+                JobServer.Server server = new JobServer.Server(Path.Combine(tmp.Path, "job.xml"));
+                server.Start("127.0.0.1", 1883);
+                Emergency emergency = Client.CreateEmergency();
+                RecordingLog log = new RecordingLog();
+                try
+                {
+                    Assert.Equal(999888, Client.RunRemoteJob(emergency, log));
+                }
+                finally
+                {
+                    emergency.Network.Stop();
+                    server.Stop();
+                    Environment.SetEnvironmentVariable("SERVICES_FILE", null);
+                }
+
+                Assert.Equal(new[] { "serial Server", "round" }, log.Lines);
+                Assert.Equal("ITSyncTest;Running;Manual", File.ReadAllLines(services)[0]);
+            }
+        }
+
+        /// <summary>
+        /// A navigator for a device of its own, with a responder that answers every request with
+        /// the given text, or not at all for null.
+        /// </summary>
+        private static Exception FirstMoveFails(Func<string, string> answer)
+        {
+            string device = "test" + Guid.NewGuid().ToString("N");
+            IMqttClient deviceClient = new MqttFactory().CreateMqttClient();
+            IMqttClient responder = new MqttFactory().CreateMqttClient();
+            deviceClient.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", 1883).WithClientId(device).Build(), CancellationToken.None).Wait();
+            responder.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", 1883).WithClientId(device + "-server").Build(), CancellationToken.None).Wait();
+            responder.ApplicationMessageReceivedAsync += e =>
+            {
+                string reply = answer(Encoding.UTF8.GetString(e.ApplicationMessage.Payload));
+                return (reply == null) ? System.Threading.Tasks.Task.CompletedTask
+                    : responder.PublishBinaryAsync("em/" + device + "/job", Encoding.UTF8.GetBytes(reply), MqttQualityOfServiceLevel.AtMostOnce);
+            };
+            responder.SubscribeAsync("em/" + device + "/reqjob", MqttQualityOfServiceLevel.AtMostOnce).Wait();
+            MqttSubscriberNavigator navigator = new MqttSubscriberNavigator(deviceClient);
+            try
+            {
+                return Assert.ThrowsAny<Exception>(() => navigator.MoveToParent());
+            }
+            finally
+            {
+                navigator.End();
+                deviceClient.DisconnectAsync().Wait();
+                responder.DisconnectAsync().Wait();
+            }
+        }
+
+        [Fact]
+        public void NavigatorRefusesMissingAndForeignAnswers()
+        {
+            Assert.Equal("MQTT timeout", FirstMoveFails(request => null).Message);
+            Assert.Equal("MQTT changedMsg has wrong id", FirstMoveFails(request => "ID0000FFFF|MoveToParent|False|Root||-|0").Message);
+            Assert.Equal("MQTT result has wrong format", FirstMoveFails(request => request + "|Maybe").Message);
+        }
+    }
+}
