@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Windows.Forms;
 using Prisatro.Tools;
 using Xunit;
 
@@ -57,7 +56,7 @@ namespace Emergency.Tests
             Emergency.StatusUpdate += status.Add;
             try
             {
-                using (MessageBoxes boxes = new MessageBoxes(DialogResult.Yes))
+                using (MessageBoxes boxes = new MessageBoxes())
                 {
                     function();
                     return boxes.Texts;

@@ -84,18 +84,17 @@ namespace Emergency.Tests
     }
 
     /// <summary>
-    /// Answers the program's message boxes as a user would, and keeps their texts.
+    /// Answers the program's message boxes with Yes (OK where that is the only button), and keeps
+    /// their texts.
     /// </summary>
     class MessageBoxes : IDisposable
     {
         public readonly List<string> Texts = new List<string>();
-        private readonly DialogResult answer;
         private readonly Thread answering;
         private volatile bool running = true;
 
-        public MessageBoxes(DialogResult answer)
+        public MessageBoxes()
         {
-            this.answer = answer;
             answering = new Thread(Answer);
             answering.IsBackground = true;
             answering.Start();
@@ -105,15 +104,25 @@ namespace Emergency.Tests
         {
             while (running)
             {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToArray())
+                Thread.Sleep(100);
+                Form[] boxes;
+                try
+                {
+                    boxes = Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToArray();
+                }
+                catch (InvalidOperationException)
+                {
+                    // The program opened or closed a form meanwhile; look again.
+                    continue;
+                }
+                foreach (Form box in boxes)
                 {
                     box.Invoke(new MethodInvoker(() =>
                     {
                         Texts.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-                        box.DialogResult = (box.Text.Length > 0) ? answer : DialogResult.OK;
+                        box.DialogResult = DialogResult.Yes;
                     }));
                 }
-                Thread.Sleep(100);
             }
         }
 
