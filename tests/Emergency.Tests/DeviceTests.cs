@@ -107,6 +107,8 @@ namespace Emergency.Tests
 
             Assert.False(control.DoPairing(BluetoothAddress.Parse(Phone), "9999"));
             Assert.True(control.DoPairing(BluetoothAddress.Parse(Phone), "1234"));
+            BluetoothClient client = (BluetoothClient)typeof(BluetoothControl).GetField("btClient", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(control);
+            Assert.False(client.Authenticate || client.Encrypt);
             control.ChangeProfile(null);
             Assert.IsType<BluetoothPan>(control.CurrentProfile);
             Assert.Equal("BT-PAN", control.Name);
