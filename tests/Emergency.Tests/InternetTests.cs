@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using Prisatro.Tools;
 using Xunit;
 
@@ -22,10 +21,7 @@ namespace Emergency.Tests
 
         public InternetTests()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int port = Local.FreePort();
             server = new UpdateServer.Server(port, Path.Combine(tmp.Path, "server"));
             server.Start();
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);

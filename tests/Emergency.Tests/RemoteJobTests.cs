@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Threading;
-using MQTTnet;
 using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Xunit;
@@ -55,10 +53,8 @@ namespace Emergency.Tests
         private static Exception FirstMoveFails(Func<string, string> answer)
         {
             string device = "test" + Guid.NewGuid().ToString("N");
-            IMqttClient deviceClient = new MqttFactory().CreateMqttClient();
-            IMqttClient responder = new MqttFactory().CreateMqttClient();
-            deviceClient.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", 1883).WithClientId(device).Build(), CancellationToken.None).Wait();
-            responder.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", 1883).WithClientId(device + "-server").Build(), CancellationToken.None).Wait();
+            IMqttClient deviceClient = Local.ConnectToBroker(device);
+            IMqttClient responder = Local.ConnectToBroker(device + "-server");
             responder.ApplicationMessageReceivedAsync += e =>
             {
                 string reply = answer(Encoding.UTF8.GetString(e.ApplicationMessage.Payload));

@@ -58,6 +58,28 @@ namespace Emergency.Tests
     }
 
     /// <summary>
+    /// This machine's services: a free TCP port, and clients of mosquitto on 127.0.0.1:1883.
+    /// </summary>
+    static class Local
+    {
+        public static int FreePort()
+        {
+            System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public static MQTTnet.Client.IMqttClient ConnectToBroker(string clientId)
+        {
+            MQTTnet.Client.IMqttClient client = new MQTTnet.MqttFactory().CreateMqttClient();
+            client.ConnectAsync(new MQTTnet.Client.MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", 1883).WithClientId(clientId).Build(), CancellationToken.None).Wait();
+            return client;
+        }
+    }
+
+    /// <summary>
     /// A fresh folder under the system's temp folder, removed afterwards.
     /// </summary>
     class TempFolder : IDisposable

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using MQTTnet;
 using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Prisatro.Data;
@@ -17,19 +15,10 @@ namespace Emergency.Tests
 {
     public class WebAndMqttJobTests
     {
-        private static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public void WebrequestStepsGetAndPutFiles()
         {
-            int port = FreePort();
+            int port = Local.FreePort();
             HttpListener server = new HttpListener();
             server.Prefixes.Add("http://127.0.0.1:" + port + "/");
             server.Start();
@@ -80,10 +69,8 @@ namespace Emergency.Tests
         {
             string topic = "test/" + Guid.NewGuid().ToString("N");
             List<string> messages = new List<string>();
-            IMqttClient subscriber = new MqttFactory().CreateMqttClient();
-            IMqttClient publisher = new MqttFactory().CreateMqttClient();
-            subscriber.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", 1883).WithClientId("sub" + topic.GetHashCode()).Build(), CancellationToken.None).Wait();
-            publisher.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", 1883).WithClientId("pub" + topic.GetHashCode()).Build(), CancellationToken.None).Wait();
+            IMqttClient subscriber = Local.ConnectToBroker("sub" + topic.GetHashCode());
+            IMqttClient publisher = Local.ConnectToBroker("pub" + topic.GetHashCode());
             subscriber.ApplicationMessageReceivedAsync += e =>
             {
                 lock (messages)
