@@ -5,7 +5,6 @@ namespace Device
     /// </summary>
     public interface INetworkAdapter
     {
-        string Name { get; }
         NetworkType NetworkType { get; }
         bool IsActive { get; }
 

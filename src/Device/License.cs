@@ -38,6 +38,11 @@ namespace Device
             {
                 return;
             }
+            catch (IndexOutOfRangeException)
+            {
+                // Mono's VerifyData throws this for an empty signature.
+                return;
+            }
             company = new Basics.Company(parts[0]);
             customerId = parts[1];
         }

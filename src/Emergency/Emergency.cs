@@ -205,7 +205,7 @@ namespace Emergency
 
                         if (resp.StatusCode != HttpStatusCode.Created)
                         {
-                            MessageBox.Show(String.Format("Error HttpResponse\r\n", resp.StatusCode));
+                            MessageBox.Show(String.Format("Error HttpResponse: {0}\r\n", resp.StatusCode));
                             try
                             { req.Abort(); }
                             catch { }
@@ -345,7 +345,7 @@ namespace Emergency
 
                     if (answer.StatusCode != HttpStatusCode.OK)
                     {
-                        MessageBox.Show(String.Format("Error HttpResponse\r\n", answer.StatusCode));
+                        MessageBox.Show(String.Format("Error HttpResponse: {0}\r\n", answer.StatusCode));
                         try
                         { req.Abort(); }
                         catch

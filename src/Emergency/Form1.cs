@@ -209,16 +209,12 @@ namespace Emergency {
 
       #region ILog
       public void Log(LogLevel sourceLevel, Exception exception, string logText, params object[] args) {
-         Log(new LogEntry(sourceLevel, exception, logText, args));
-      }
-
-      public void Log(LogEntry logEntry) {
-         string text = (logEntry.Args != null && logEntry.Args.Length > 0) ? string.Format(logEntry.LogText, logEntry.Args) : logEntry.LogText;
-         if (logEntry.Exception != null) {
-            Exception e = logEntry.Exception.GetBaseException();
+         string text = (args != null && args.Length > 0) ? string.Format(logText, args) : logText;
+         if (exception != null) {
+            Exception e = exception.GetBaseException();
             text += " (" + e.GetType().Name + ": " + e.Message + ")";
          }
-         UpdateLogLine(logEntry.SourceLevel + ": " + text);
+         UpdateLogLine(sourceLevel + ": " + text);
       }
       #endregion
 

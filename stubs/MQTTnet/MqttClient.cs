@@ -15,9 +15,7 @@ namespace MQTTnet.Protocol
 {
     public enum MqttQualityOfServiceLevel
     {
-        AtMostOnce = 0,
-        AtLeastOnce = 1,
-        ExactlyOnce = 2
+        AtMostOnce = 0
     }
 }
 
@@ -152,10 +150,6 @@ namespace MQTTnet.Client
 
         public Task PublishBinaryAsync(string topic, byte[] payload, MqttQualityOfServiceLevel qualityOfServiceLevel)
         {
-            if (qualityOfServiceLevel != MqttQualityOfServiceLevel.AtMostOnce)
-            {
-                throw new NotSupportedException("Only AtMostOnce is implemented");
-            }
             MemoryStream body = new MemoryStream();
             WriteString(body, topic);
             body.Write(payload, 0, payload.Length);

@@ -11,7 +11,6 @@ namespace Prisatro.Tools
     {
         public enum Compression : ushort
         {
-            Store = 0,
             Deflate = 8
         }
 
@@ -68,7 +67,7 @@ namespace Prisatro.Tools
         /// </summary>
         public void AddStream(Compression method, string filenameInZip, Stream source, DateTime modTime, string comment)
         {
-            ZipArchiveEntry entry = archive.CreateEntry(filenameInZip.Replace('\\', '/'), (method == Compression.Store) ? CompressionLevel.NoCompression : CompressionLevel.Optimal);
+            ZipArchiveEntry entry = archive.CreateEntry(filenameInZip.Replace('\\', '/'), CompressionLevel.Optimal);
             entry.LastWriteTime = modTime;
             using (Stream target = entry.Open())
             {

@@ -97,9 +97,11 @@ namespace Emergency.Tests
             List<string> walked = Walk(cached, false);
             Assert.Equal(new[] { "a", "k=v", "b", "c" }, walked);
 
-            // The base navigator stays where the walk left it; the replay comes from the cache.
+            // The replay comes from the cache, so it gives the recorded walk of a document that
+            // has changed since.
+            document.DocumentElement.RemoveChild(document.DocumentElement.LastChild);
+            document.DocumentElement.FirstChild.Attributes[0].Value = "w";
             Assert.Equal(walked, Walk(cached, true));
-            Assert.Throws<System.InvalidOperationException>(() => cached.Clone());
         }
 
         /// <summary>

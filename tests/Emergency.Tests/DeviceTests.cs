@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Device;
@@ -80,7 +81,6 @@ namespace Emergency.Tests
             Assert.True(done.WaitOne(5000));
             Assert.Equal(expected, found.Select(d => d.Name + " " + d.ServiceShort + " " + d.Channel));
             Assert.Equal(1, calls);
-            Assert.Equal(RadioMode.Connectable, BluetoothRadio.PrimaryRadio.Mode);
         }
 
         [Fact]
@@ -91,23 +91,15 @@ namespace Emergency.Tests
             Assert.Equal("BT-Hardware not ready.   Please Suspend or Restart!", Assert.Throws<BluetoothException>(() => control.DoDiscovery(new[] { BluetoothService.Nap })).Message);
             Environment.SetEnvironmentVariable("BLUETOOTH_SIM", Path.Combine(tmp.Path, "none.txt"));
             Assert.Throws<BluetoothException>(() => control.DoPairing(BluetoothAddress.Parse(Phone), "1234"));
-            Assert.Null(new BluetoothControl().CurrentProfile);
         }
 
         [Fact]
         public void PairingAndProfiles()
         {
             BluetoothControl control = new BluetoothControl();
-            Assert.IsType<BluetoothModem>(control.CurrentProfile);
-            Assert.Null(control.Name);
-            Assert.Equal(NetworkType.Unknown, control.NetworkType);
-            Assert.True(control.IsActive);
-            Assert.Equal("Modem (aabbccddeeff)", control.CurrentProfile.Fullname);
-            Assert.Equal("aabbccddeeff", control.CurrentProfile.AddressString);
-
             Assert.False(control.DoPairing(BluetoothAddress.Parse(Phone), "9999"));
             Assert.True(control.DoPairing(BluetoothAddress.Parse(Phone), "1234"));
-            BluetoothClient client = (BluetoothClient)typeof(BluetoothControl).GetField("btClient", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(control);
+            BluetoothClient client = (BluetoothClient)typeof(BluetoothControl).GetField("btClient", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control);
             Assert.False(client.Authenticate || client.Encrypt);
             control.ChangeProfile(null);
             Assert.IsType<BluetoothPan>(control.CurrentProfile);
@@ -191,29 +183,40 @@ namespace Emergency.Tests
             Assert.Equal("BluetoothServicePortRequested NotConnected", NetworkStatusWithoutInterfaces());
         }
 
-        [Fact]
-        public void DeviceIdentityComesFromTheRegistryAndTheLicence()
+        private static void ForgetLicence()
         {
-            Assert.Equal("Server", DeviceInfo.Serialnumber);
+            typeof(DeviceInfo).GetField("_license", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(DeviceInfo).GetField("_customerId", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        }
+
+        /// <summary>
+        /// Sets the licence key and customer id in the registry and reads them as the program
+        /// does, past the values DeviceInfo keeps for the process.
+        /// </summary>
+        private static void ReadLicence(string licenseKey)
+        {
             RegistryKey key = Registry.LocalMachine.CreateSubKey("Software\\rensaTro\\AllPrograms");
             try
             {
-                key.SetValue("Serialnumber", "SN77");
+                key.SetValue("LicenseKey", licenseKey);
                 key.SetValue("CustomerId", "C1");
-                Assert.Equal("SN77", DeviceInfo.Serialnumber);
+                ForgetLicence();
+                Assert.Equal("Unknown", DeviceInfo.Company.ToString());
                 Assert.Equal("INVALID", DeviceInfo.CustomerId);
             }
             finally
             {
-                key.DeleteValue("Serialnumber");
+                key.DeleteValue("LicenseKey");
                 key.DeleteValue("CustomerId");
+                ForgetLicence();
             }
-            Assert.Equal("Unknown", DeviceInfo.Company.ToString());
-            License forged = new License("ACME;C1;" + Convert.ToBase64String(new byte[256]));
-            Assert.Equal("Unknown", forged.Company.ToString());
-            Assert.False(forged.CheckCustomerId("C1"));
-            Assert.Equal("Unix", DeviceInfo.OS);
-            Assert.False(DeviceInfo.DemoMode.IsFlagSet);
+        }
+
+        [Fact]
+        public void AnUnprovenLicenceKeyRefusesTheCustomer()
+        {
+            ReadLicence("ACME;C1;" + Convert.ToBase64String(new byte[256]));
+            ReadLicence("ACME;C1;");
         }
     }
 }

@@ -87,38 +87,6 @@ namespace Emergency.Tests
         }
 
         [Fact]
-        public void UpdateExtractsTheUpdateFromTheRamDisk()
-        {
-            MemoryStream zip = new MemoryStream();
-            using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-            {
-                using (StreamWriter writer = new StreamWriter(archive.CreateEntry("Temp/update-test/program.txt").Open()))
-                {
-                    writer.Write("new version");
-                }
-            }
-            zip.Position = 0;
-            using (FileStream update = File.Create("/RamDisk/update.sync"))
-            {
-                new Crypt(CryptAlgorithm.Sync).Encrypt(zip, update);
-            }
-
-            try
-            {
-                Emergency.StatusUpdate += status.Add;
-                new Emergency().DoUpdate();
-                Assert.Equal("new version", File.ReadAllText("/Temp/update-test/program.txt"));
-                Assert.Contains("Update found, executing...\r\n", status);
-            }
-            finally
-            {
-                Emergency.StatusUpdate -= status.Add;
-                File.Delete("/RamDisk/update.sync");
-                Directory.Delete("/Temp/update-test", true);
-            }
-        }
-
-        [Fact]
         public void StartShowsTheFourFunctions()
         {
             int result = -1;

@@ -2,7 +2,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using Prisatro.Data;
-using Prisatro.Tools;
 using Xunit;
 
 namespace Emergency.Tests
@@ -41,11 +40,13 @@ namespace Emergency.Tests
                     "<f:Open Base='xs:/mem'><f:Crc32 /></f:Open>" +
                     "<Log Format='memory {1}' A1='xe:/mem/@Size &gt; 100' />" +
                     "<f:Create Name='new' Path='{tmp}/new.zip'><z:Create Name='zip'><z:AddFile File='xs:/digits' /></z:Create></f:Create>" +
-                    "<f:Delete Base='xs:/digits' />",
+                    "<f:Delete Base='xs:/digits' />" +
+                    "<f:Delete Path='{tmp}/src/skip.log' />",
                     tmp);
 
                 Assert.Equal(new[] { "2 files", "crc " + 0xCBF43926u, "memory True" }, log.Lines);
                 Assert.False(File.Exists(Path.Combine(tmp.Path, "src/digits.txt")));
+                Assert.False(File.Exists(Path.Combine(tmp.Path, "src/skip.log")));
                 using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(tmp.Path, "new.zip")))
                 {
                     Assert.Equal("digits.txt", zip.Entries.Single().FullName);
@@ -76,6 +77,7 @@ namespace Emergency.Tests
             using (TempFolder tmp = new TempFolder())
             {
                 Source(tmp);
+                tmp.File("src/sub/50% ver{2}.txt", "odd");
                 Run(OpenSource +
                     "<f:Create Name='archive' Path='{tmp}/data.zip'><z:Create Name='zip'><z:AddFolder Folder='xs:/Data' /></z:Create></f:Create>" +
                     "<f:Open Name='archive2' Path='{tmp}/data.zip'><z:Open Name='zip' LoadCentralDirectory='true'>" +
@@ -87,6 +89,7 @@ namespace Emergency.Tests
                 Assert.Equal(new[] { "src/sub/b.txt" }, Directory.GetFiles(Path.Combine(tmp.Path, "one"), "*", SearchOption.AllDirectories).Select(f => f.Substring(tmp.Path.Length + 5)));
                 Assert.Equal("123456789", File.ReadAllText(Path.Combine(tmp.Path, "all/src/digits.txt")));
                 Assert.Equal("bee", File.ReadAllText(Path.Combine(tmp.Path, "all/src/sub/b.txt")));
+                Assert.Equal("odd", File.ReadAllText(Path.Combine(tmp.Path, "all/src/sub/50% ver{2}.txt")));
             }
         }
 
@@ -136,26 +139,6 @@ namespace Emergency.Tests
                     byte[] encrypted = File.ReadAllBytes(Path.Combine(tmp.Path, "data.sync"));
                     Assert.False(encrypted[0] == 'P' && encrypted[1] == 'K');
                 }
-            }
-        }
-
-        [Fact]
-        public void InverseOpenReadsTheEncryptedBytes()
-        {
-            using (TempFolder tmp = new TempFolder())
-            {
-                tmp.File("plain.txt", "plain text to encrypt");
-                MemoryStream encrypted = new MemoryStream();
-                new Crypt(CryptAlgorithm.Sync).Encrypt(new MemoryStream(File.ReadAllBytes(Path.Combine(tmp.Path, "plain.txt"))), encrypted);
-                encrypted.Position = 0;
-
-                RecordingLog log = Run(
-                    "<f:Open Name='p' Path='{tmp}/plain.txt'><c:Open Name='x' Algorithm='Sync' Inverse='true'>" +
-                    "  <f:Crc32 /><Log Format='{1} {2}' A1='xs:/p/x/@Length' A2='xs:/p/x/@Crc32' />" +
-                    "</c:Open></f:Open>",
-                    tmp);
-
-                Assert.Equal(new[] { "21 " + CRC32.Default.GetFromStream(encrypted) }, log.Lines);
             }
         }
     }

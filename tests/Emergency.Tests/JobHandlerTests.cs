@@ -31,9 +31,9 @@ namespace Emergency.Tests
             RecordingLog log = new RecordingLog();
 
             int result = Jobs.Run(
-                "<Variable Name='greeting' Set='Hello' />" +
-                "<Log Format='{1} {2} {3} {4} {5} {6}' A1='xe:string($greeting)' A2='xe:left(string(/Device/@Serialnumber), 2)' " +
-                "A3='xe:right(\"abcdef\", $length - 3)' A4='xe:lower-case(\"ABC\")' A5='xe:ends-with(\"x.sync\", \".sync\")' A6='xe:matches(\"SN42\", \"^SN[0-9]+$\")' />" +
+                "<Variable Name='greeting' Set='Hello' /><Variable Name='device' Set='xs:/Device' />" +
+                "<Log Format='{1} {2} {3} {4} {5} {6} {7}' A1='xe:string($greeting)' A2='xe:left(string(/Device/@Serialnumber), 2)' " +
+                "A3='xe:right(\"abcdef\", $length - 3)' A4='xe:lower-case(\"ABC\")' A5='xe:ends-with(\"x.sync\", \".sync\")' A6='xe:matches(\"SN42\", \"^SN[0-9]+$\")' A7='xe:string($device/@Serialnumber)' />" +
                 "<Wait Seconds='0' />" +
                 "<Rename Source='xs:/Queue/Item[@File=\"b.log\"]' Name='Log' />" +
                 "<Set Source='xs:/Device' Name='Company' Value='ACME' />" +
@@ -54,7 +54,7 @@ namespace Emergency.Tests
                 workspace, log);
 
             Assert.Equal(999, result);
-            Assert.Equal(new[] { "Hello SN ef abc True True", "moved a.TXT", "moved c.txt", "queued b.log", "once Device" }, log.Lines);
+            Assert.Equal(new[] { "Hello SN ef abc True True SN42", "moved a.TXT", "moved c.txt", "queued b.log", "once Device" }, log.Lines);
             Assert.Equal("Other", ((DataElement)workspace.Children[0]).GetAttribute("Company").StringValue);
             Assert.Empty(workspace.Children[1].Children);
             Assert.Empty(workspace.Children[2].Children);

@@ -29,11 +29,6 @@ namespace Emergency.Tests
                 Lines.Add((args != null && args.Length > 0) ? string.Format(logText, args) : logText);
             }
         }
-
-        public void Log(LogEntry logEntry)
-        {
-            Log(logEntry.SourceLevel, logEntry.Exception, logEntry.LogText, logEntry.Args);
-        }
     }
 
     /// <summary>

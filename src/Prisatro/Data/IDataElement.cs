@@ -9,8 +9,6 @@ namespace Prisatro.Data
     /// </summary>
     public interface IDataItem
     {
-        string Name { get; }
-        string StringValue { get; }
     }
 
     /// <summary>
@@ -40,7 +38,6 @@ namespace Prisatro.Data
     public interface IDataStream : IDataElement
     {
         Stream Stream { get; }
-        long Length { get; }
 
         void Create();
         void Open();

@@ -3,6 +3,7 @@ using System;
 using Prisatro.Data.Files;
 using Prisatro.Tools;
 using System.IO;
+using System.Xml.XPath;
 
 
 namespace Prisatro.Job
@@ -89,8 +90,14 @@ namespace Prisatro.Job
 
              case "Delete":
                 {
-                    // A file object in "Base" takes priority. A bare path is only a fallback.
-                    if (attributes.ContainsKey("Base"))
+                    // A file object in "Base" takes priority; where "Base" holds no file, the
+                    // path is deleted.
+                    object baseObject = attributes["Base"];
+                    if (baseObject is XPathNavigator)
+                    {
+                        baseObject = ((XPathNavigator)baseObject).UnderlyingObject;
+                    }
+                    if (baseObject is IDataFile)
                     {
                         IDataFile cryptFile = attributes.GetObject<IDataFile>("Base");
                         cryptFile.Delete();

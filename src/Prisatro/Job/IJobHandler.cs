@@ -6,8 +6,6 @@ namespace Prisatro.Job
     /// </summary>
     public interface IJobHandler
     {
-        bool CanExecuteJob(string name, JobAttributes attributes);
-
         void ExecuteJob(string name, JobAttributes attributes);
     }
 }

@@ -52,7 +52,7 @@ namespace Prisatro.Job
             get { return functionName; }
         }
 
-        public object Invoke(XsltContext xsltContext, object[] args, XPathNavigator docContext)
+        public virtual object Invoke(XsltContext xsltContext, object[] args, XPathNavigator docContext)
         {
             string text = ArgToString(args[0]);
             int length = Math.Max(0, Math.Min(text.Length, Convert.ToInt32(ArgToDouble(args[1]))));
@@ -97,51 +97,48 @@ namespace Prisatro.Job
     /// <summary>
     /// lower-case(s) gives s in lower case.
     /// </summary>
-    public class LowerCaseFunction : IXsltContextFunction
+    public class LowerCaseFunction : XPathStringExtensionFunctions
     {
-        public int Minargs { get { return 1; } }
-        public int Maxargs { get { return 1; } }
-        public XPathResultType ReturnType { get { return XPathResultType.String; } }
-        public XPathResultType[] ArgTypes { get { return new XPathResultType[] { XPathResultType.String }; } }
-        public string FunctionName { get { return "lower-case"; } }
-
-        public object Invoke(XsltContext xsltContext, object[] args, XPathNavigator docContext)
+        public LowerCaseFunction()
+            : base(1, 1, XPathResultType.String, new XPathResultType[] { XPathResultType.String }, "lower-case")
         {
-            return XPathStringExtensionFunctions.ArgToString(args[0]).ToLowerInvariant();
+        }
+
+        public override object Invoke(XsltContext xsltContext, object[] args, XPathNavigator docContext)
+        {
+            return ArgToString(args[0]).ToLowerInvariant();
         }
     }
 
     /// <summary>
     /// ends-with(s, suffix) is true when s ends with suffix, compared ordinally.
     /// </summary>
-    public class EndsWithFunction : IXsltContextFunction
+    public class EndsWithFunction : XPathStringExtensionFunctions
     {
-        public int Minargs { get { return 2; } }
-        public int Maxargs { get { return 2; } }
-        public XPathResultType ReturnType { get { return XPathResultType.Boolean; } }
-        public XPathResultType[] ArgTypes { get { return new XPathResultType[] { XPathResultType.String, XPathResultType.String }; } }
-        public string FunctionName { get { return "ends-with"; } }
-
-        public object Invoke(XsltContext xsltContext, object[] args, XPathNavigator docContext)
+        public EndsWithFunction()
+            : base(2, 2, XPathResultType.Boolean, new XPathResultType[] { XPathResultType.String, XPathResultType.String }, "ends-with")
         {
-            return XPathStringExtensionFunctions.ArgToString(args[0]).EndsWith(XPathStringExtensionFunctions.ArgToString(args[1]), StringComparison.Ordinal);
+        }
+
+        public override object Invoke(XsltContext xsltContext, object[] args, XPathNavigator docContext)
+        {
+            return ArgToString(args[0]).EndsWith(ArgToString(args[1]), StringComparison.Ordinal);
         }
     }
 
     /// <summary>
     /// matches(s, pattern) is true when the regular expression pattern matches anywhere in s.
     /// </summary>
-    public class MatchFunction : IXsltContextFunction
+    public class MatchFunction : XPathStringExtensionFunctions
     {
-        public int Minargs { get { return 2; } }
-        public int Maxargs { get { return 2; } }
-        public XPathResultType ReturnType { get { return XPathResultType.Boolean; } }
-        public XPathResultType[] ArgTypes { get { return new XPathResultType[] { XPathResultType.String, XPathResultType.String }; } }
-        public string FunctionName { get { return "matches"; } }
-
-        public object Invoke(XsltContext xsltContext, object[] args, XPathNavigator docContext)
+        public MatchFunction()
+            : base(2, 2, XPathResultType.Boolean, new XPathResultType[] { XPathResultType.String, XPathResultType.String }, "matches")
         {
-            return Regex.IsMatch(XPathStringExtensionFunctions.ArgToString(args[0]), XPathStringExtensionFunctions.ArgToString(args[1]));
+        }
+
+        public override object Invoke(XsltContext xsltContext, object[] args, XPathNavigator docContext)
+        {
+            return Regex.IsMatch(ArgToString(args[0]), ArgToString(args[1]));
         }
     }
 
@@ -181,6 +178,11 @@ namespace Prisatro.Job
             if (value is XPathNodeIterator)
             {
                 return ((XPathNodeIterator)value).Clone();
+            }
+            // A navigator is handed out as the node-set of its one node, like current-node.
+            if (value is XPathNavigator)
+            {
+                return ((XPathNavigator)value).Select(".");
             }
             return value;
         }

@@ -81,9 +81,8 @@ namespace Prisatro.Data.Files
 
             Uri b = new Uri(basePath);
             Uri f = new Uri(fullPath);
-            // Only the escapes %20 and %23 are undone; other escaped characters remain in the
-            // result.
-            return b.MakeRelativeUri(f).ToString().Replace("%20", " ").Replace("%23", "#").Replace('/', Path.DirectorySeparatorChar);
+            // Every escape that MakeRelativeUri puts in is undone.
+            return Uri.UnescapeDataString(b.MakeRelativeUri(f).ToString()).Replace('/', Path.DirectorySeparatorChar);
         }
 
         /// <summary>
