@@ -9,11 +9,9 @@ using System.Text;
 using System.Threading;
 using Device;
 using InTheHand.Net;
-using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
 using Microsoft.Win32;
 using Xunit;
-using BluetoothService = Device.BluetoothService;
 
 namespace Emergency.Tests
 {

@@ -27,7 +27,7 @@ namespace Emergency.Tests
         internal static Emergency NewEmergency(string serialnumber, TempFolder tmp)
         {
             Emergency emergency = new Emergency();
-            emergency.Device = new Prisatro.Data.DataObject("Device", null, null);
+            emergency.Device = new DataObject("Device", null, null);
             emergency.Device.SetAttribute("Serialnumber", serialnumber);
             emergency.DataDir = Path.Combine(tmp.Path, "Storage Card/Data");
             emergency.WorkDir = Path.Combine(tmp.Path, "Storage Card/Work");
