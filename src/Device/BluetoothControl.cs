@@ -342,11 +342,9 @@ namespace Device
 
         public void AddWarning(string message, params object[] args)
         {
-            // args are applied only from the second warning on, and the whole accumulated text is
-            // reformatted each time, so any literal braces in earlier warnings make string.Format
-            // throw.
-            if (Warning == null) { Warning = message; }
-            else { Warning = string.Format(Warning + " + " + message, args); }
+            // Each warning is formatted with its own args before it joins the earlier ones.
+            if (Warning == null) { Warning = string.Format(message, args); }
+            else { Warning = Warning + " + " + string.Format(message, args); }
         }
 
         public virtual void ActivateProfile()

@@ -26,6 +26,7 @@ namespace Device
                 if (pServerKey != null)
                 {
                     sernr = (string)pServerKey.GetValue("Serialnumber", "Server");
+                    pServerKey.Close();
                 }
 
                 return sernr; 

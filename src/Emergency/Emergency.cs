@@ -169,6 +169,7 @@ namespace Emergency
                         Stream s = req.GetRequestStream();
                         zipfile.CopyTo(s);
                         s.Close();
+                        zipfile.Close();
                         part++;
 
                         HttpWebResponse resp;
@@ -212,6 +213,7 @@ namespace Emergency
                             Client.Form123.CloseForm();
                             return;
                         }
+                        resp.Close();
                     }
                 }
                 catch
@@ -582,7 +584,18 @@ namespace Emergency
                 DirectoryInfo[] dirs = di.GetDirectories();
                 foreach (DirectoryInfo subDir in dirs)
                 {
-                    files.AddRange(GetAllFilesRecursice(subDir.FullName));
+                    try
+                    {
+                        files.AddRange(GetAllFilesRecursice(subDir.FullName));
+                    }
+                    catch
+                    {
+                        // Only the damaged subdirectory is skipped, not its siblings.
+                        if (StatusUpdate != null)
+                        {
+                            StatusUpdate("W: Directory " + subDir.FullName + " damaged! Skipped!\r\n");
+                        }
+                    }
                 }
             }
             catch
@@ -677,6 +690,7 @@ namespace Emergency
                     }
                     zip.ExtractFile(entry, target);
                 }
+                zip.Close();
 
                 if (File.Exists(@"\update.exe"))
                 {

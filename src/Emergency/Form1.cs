@@ -171,7 +171,8 @@ namespace Emergency {
       public void UpdateProgressBar(int i) {
          if (tbLog.InvokeRequired) {
             ActivityCallback afd = new ActivityCallback(UpdateProgressBar);
-            Invoke(afd, i);
+            // Not waited for, so that closing the form, which joins this thread, cannot deadlock.
+            BeginInvoke(afd, i);
          } else {
             pbActivity.Value = i;
          }

@@ -147,6 +147,7 @@ namespace Emergency {
             Thread.Sleep(6000);
             if (changedMsg != null) {
                changedMsg = null;
+               receivedEvent.Reset();
                throw new Exception("MQTT other request active");
             }
          }
@@ -207,6 +208,7 @@ namespace Emergency {
             currentValue = parts[5];
             hasChildren = parts[6][0] == '+';
             attributeData.Clear();
+            activeAttribute = -1; // the move left the attribute
             int count = int.Parse(parts[7]);
             for (int i = 0; i < count; i++) {
                attributeData.Add(parts[8 + i]);

@@ -6,6 +6,24 @@ using Xunit;
 
 namespace Emergency.Tests
 {
+    /// <summary>
+    /// An element whose content is an XML document, shown to XPath as a nested view.
+    /// </summary>
+    class XmlElementData : DataObject, IXPathNavigable
+    {
+        private readonly XmlDocument document = new XmlDocument();
+
+        public XmlElementData(string xml, IDataElement parent) : base("Xml", null, parent)
+        {
+            document.LoadXml(xml);
+        }
+
+        public XPathNavigator CreateNavigator()
+        {
+            return document.CreateNavigator();
+        }
+    }
+
     public class DataTests
     {
         private static DataObject Tree()
@@ -38,6 +56,26 @@ namespace Emergency.Tests
             Assert.Equal("10", item.GetAttribute("Size", ""));
             Assert.True(item.MoveToParent());
             Assert.Equal("Folder", item.Name);
+            Assert.Equal(2, navigator.Select("/Device | /Device/@Serialnumber").Count);
+        }
+
+        [Fact]
+        public void DataNavigatorEntersANestedView()
+        {
+            DataObject root = Tree();
+            root.AddChild(new XmlElementData("<doc><x n='1' /><x n='2' /></doc>", root));
+            DataNavigator navigator = new DataNavigator(root);
+
+            XPathNavigator parent = navigator.SelectSingleNode("/Xml/doc/..");
+            Assert.Equal(XPathNodeType.Element, parent.NodeType);
+            Assert.Equal("Xml", parent.Name);
+            Assert.Equal(4, navigator.Select("/Xml/doc/x | /Xml/doc/x/@n").Count);
+
+            XPathNavigator first = navigator.SelectSingleNode("/Xml/doc/x");
+            XPathNavigator other = navigator.Clone();
+            Assert.True(other.MoveTo(first));
+            Assert.True(first.MoveToNext());
+            Assert.Equal("1", other.GetAttribute("n", ""));
         }
 
         [Fact]
@@ -51,8 +89,14 @@ namespace Emergency.Tests
             Assert.Equal("ACME", navigator.SelectSingleNode("/Device/@Company").Value);
             Assert.ThrowsAny<System.Exception>(() => device.CreateAttribute("", "Company", "", "Other"));
 
-            navigator.SelectSingleNode("//Item[1]").DeleteSelf();
+            XPathNavigator item = navigator.SelectSingleNode("//Item[1]");
+            item.DeleteSelf();
+            Assert.Equal("Folder", item.Name);
             Assert.Equal(2, navigator.Select("//Item").Count);
+            XPathNavigator company = navigator.SelectSingleNode("/Device/@Company");
+            company.DeleteSelf();
+            Assert.Equal("Device", company.Name);
+            Assert.Equal("SN42", navigator.SelectSingleNode("/Device/@Serialnumber").Value);
         }
 
         [Fact]
@@ -65,6 +109,7 @@ namespace Emergency.Tests
             Assert.Equal("Device SN42 7", string.Format(new XmlFormatter(), "{0:Name} {1} {2}", device, serial, 7));
             Assert.Equal("<Device Serialnumber=\"SN42\" />", string.Format(new XmlFormatter(), "{0}", device));
             Assert.Throws<System.FormatException>(() => string.Format(new XmlFormatter(), "{0:Bogus}", serial));
+            Assert.Equal("[]", string.Format(new XmlFormatter(), "[{0}]", (object)null));
         }
 
         [Fact]
@@ -74,28 +119,35 @@ namespace Emergency.Tests
             document.LoadXml("<a><b x='1'><c>text</c></b><b x='2' /></a>");
             SimpleXmlNavigator navigator = new SimpleXmlNavigator(document);
 
-            // The document element counts as the root, so paths start below it.
-            Assert.Equal(XPathNodeType.Root, navigator.SelectSingleNode("//b").SelectSingleNode("..").NodeType);
-            Assert.Equal(2, navigator.Select("//b").Count);
+            Assert.Equal(XPathNodeType.Element, navigator.SelectSingleNode("//b").SelectSingleNode("..").NodeType);
+            Assert.Equal(2, navigator.Select("/a/b").Count);
             Assert.Equal("c", navigator.SelectSingleNode("//b[@x='1']/*").Name);
             XPathNavigator second = navigator.SelectSingleNode("//b[@x='2']");
             Assert.Same(document.DocumentElement.ChildNodes[1], second.UnderlyingObject);
             Assert.Equal("<b x=\"2\" />", ((System.IFormattable)second).ToString("OuterXml", null));
+
+            XPathNavigator attribute = navigator.SelectSingleNode("//b[@x='1']/@x");
+            attribute.DeleteSelf();
+            Assert.Equal(2, navigator.Select("/a/b").Count);
+            second.DeleteSelf();
+            Assert.Equal(XPathNodeType.Element, second.NodeType);
+            Assert.Equal("<a><b><c>text</c></b></a>", document.OuterXml);
         }
 
         [Fact]
         public void CachedNavigatorReplaysACompletelyWalkedSubtree()
         {
             XmlDocument document = new XmlDocument();
-            document.LoadXml("<job><a k='v'><b /></a><c /></job>");
+            document.LoadXml("<job><a k='v'><b>text</b></a><p:c xmlns:p='urn:p' /></job>");
             CachedNavigator cached = new CachedNavigator(document.CreateNavigator());
 
             cached.MoveToParent();
             Assert.Equal(XPathNodeType.Root, cached.NodeType);
+            Assert.Equal("", cached.LocalName);
             Assert.True(cached.MoveToFirstChild());
             Assert.Equal("job", cached.Name);
             List<string> walked = Walk(cached, false);
-            Assert.Equal(new[] { "a", "k=v", "b", "c" }, walked);
+            Assert.Equal(new[] { "a=text", "k=v", "b=text", "=text", "p:c urn:p=" }, walked);
 
             // The replay comes from the cache, so it gives the recorded walk of a document that
             // has changed since.
@@ -105,18 +157,19 @@ namespace Emergency.Tests
         }
 
         /// <summary>
-        /// Walks the children of the current element depth first and comes back to it.
+        /// Walks the children of the current element depth first and comes back to it. A replay
+        /// asks for the cache at its first step down only.
         /// </summary>
         private static List<string> Walk(CachedNavigator navigator, bool fromCache)
         {
             List<string> names = new List<string>();
-            if (!navigator.MoveToFirstChild(fromCache))
+            if (!(fromCache ? navigator.MoveToFirstChild(true) : navigator.MoveToFirstChild()))
             {
                 return names;
             }
             do
             {
-                names.Add(navigator.Name);
+                names.Add(navigator.Name + (navigator.Prefix.Length > 0 ? " " + navigator.NamespaceURI : "") + "=" + navigator.Value);
                 if (navigator.MoveToFirstAttribute())
                 {
                     do
@@ -125,7 +178,7 @@ namespace Emergency.Tests
                     } while (navigator.MoveToNextAttribute());
                     navigator.MoveToParent();
                 }
-                names.AddRange(Walk(navigator, fromCache));
+                names.AddRange(Walk(navigator, false));
             } while (navigator.MoveToNext());
             navigator.MoveToParent();
             return names;

@@ -101,6 +101,9 @@ namespace Emergency.Tests
             Assert.False(client.Authenticate || client.Encrypt);
             control.ChangeProfile(null);
             Assert.IsType<BluetoothPan>(control.CurrentProfile);
+            control.CurrentProfile.AddWarning("{0} lost", "PAN");
+            control.CurrentProfile.AddWarning("no {0} after {1} s", "IP", 5);
+            Assert.Equal("PAN lost + no IP after 5 s", control.CurrentProfile.Warning);
             Assert.Equal("BT-PAN", control.Name);
             Assert.Equal(NetworkType.BluetoothPan, control.NetworkType);
             Assert.False(control.IsActive);

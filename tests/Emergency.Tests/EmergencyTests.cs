@@ -56,6 +56,10 @@ namespace Emergency.Tests
             using (TempFolder tmp = new TempFolder())
             {
                 Emergency emergency = NewEmergency("SNUSB", tmp);
+                // A folder that cannot be listed: MONO_IOMAP reads the backslash in its name as a
+                // separator. Its siblings are packed all the same.
+                string damaged = Path.Combine(tmp.Path, "Storage Card/Data/da\\maged");
+                System.Diagnostics.Process.Start("mkdir", "\"" + damaged + "\"").WaitForExit();
                 Emergency.StatusUpdate += status.Add;
                 try
                 {
@@ -64,6 +68,7 @@ namespace Emergency.Tests
                 finally
                 {
                     Emergency.StatusUpdate -= status.Add;
+                    System.Diagnostics.Process.Start("rmdir", "\"" + damaged + "\"").WaitForExit();
                 }
 
                 string part = "/RamDisk/SNUSB_emergency_0.sync";
@@ -74,6 +79,7 @@ namespace Emergency.Tests
                 Assert.Equal("work w", files[Path.Combine(tmp.Path, "Storage Card/Work/w.txt")]);
                 Assert.Equal(3, files.Count);
                 Assert.Contains("Finished\r\n", status);
+                Assert.Contains("W: Directory " + damaged + " damaged! Skipped!\r\n", status);
                 Assert.Empty(Directory.GetFiles("/Temp", "emergency_*"));
             }
         }

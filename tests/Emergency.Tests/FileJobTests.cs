@@ -38,6 +38,7 @@ namespace Emergency.Tests
                     "<Log Format='crc {1}' A1='xs:/digits/@Crc32' />" +
                     "<f:Create Name='mem' Path='Memory'><z:Create Name='zip'><z:AddFile File='xs:/digits' /></z:Create></f:Create>" +
                     "<f:Open Base='xs:/mem'><f:Crc32 /></f:Open>" +
+                    "<f:Open Base='xs:/mem'><f:Crc32 /></f:Open>" +
                     "<Log Format='memory {1}' A1='xe:/mem/@Size &gt; 100' />" +
                     "<f:Create Name='new' Path='{tmp}/new.zip'><z:Create Name='zip'><z:AddFile File='xs:/digits' /></z:Create></f:Create>" +
                     "<f:Delete Base='xs:/digits' />" +

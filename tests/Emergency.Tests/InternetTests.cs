@@ -71,6 +71,9 @@ namespace Emergency.Tests
             {
                 File.Delete(part);
             }
+            // Two more parts in the RAM disk, so that more requests than connections go out.
+            File.WriteAllText("/RamDisk/SNUP_emergency_8.sync", "8");
+            File.WriteAllText("/RamDisk/SNUP_emergency_9.sync", "9");
             string tourConfig = "/Storage Card/Programs/VPScan/VPScan.exe.xfg";
             Directory.CreateDirectory(Path.GetDirectoryName(tourConfig));
             File.WriteAllText(tourConfig, "<configuration><configSections><sectionGroup name='applicationSettings'>" +
@@ -87,15 +90,20 @@ namespace Emergency.Tests
             {
                 emergency.Network.Stop();
                 File.Delete(tourConfig);
+                File.Delete("/RamDisk/SNUP_emergency_8.sync");
+                File.Delete("/RamDisk/SNUP_emergency_9.sync");
             }
 
             Assert.Equal("Upload OK\r\n\r\nShutdown next\r\nPress ENTER", boxes.Last());
             Assert.Contains("Network: WiFiInternetProtocolRunning\r\n", status);
             string upload = Directory.GetDirectories(Path.Combine(tmp.Path, "server/uploads/SNUP")).Single();
-            Dictionary<string, string> files = EmergencyTests.DecryptZip(Path.Combine(upload, "0.sync"));
+            string[] parts = Directory.GetFiles(upload, "*.sync");
+            Assert.Equal(3, parts.Length);
+            string packed = parts.Single(part => new FileInfo(part).Length > 1);
+            Dictionary<string, string> files = EmergencyTests.DecryptZip(packed);
             Assert.Equal(3, files.Count);
             Assert.Equal("work w", files[Path.Combine(tmp.Path, "Storage Card/Work/w.txt")]);
-            string[] headers = File.ReadAllLines(Path.Combine(upload, "0.txt"));
+            string[] headers = File.ReadAllLines(Path.ChangeExtension(packed, ".txt"));
             Assert.Contains("TourCfg-Company: ACME", headers);
             Assert.Contains("TourCfg-Version: 7", headers);
             Assert.Contains("CustomerId: INVALID", headers);

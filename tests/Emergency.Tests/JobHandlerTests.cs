@@ -61,10 +61,30 @@ namespace Emergency.Tests
         }
 
         [Fact]
-        public void QuitWithUserInterfaceEndsTheJobWithItsOwnCode()
+        public void StepsOnSeveralNodesReachEachOfThem()
         {
-            Assert.Equal(999888, Jobs.Run("<Quit UI='true' /><Log Format='never' />", Workspace(), new RecordingLog()));
-            Assert.Equal(0, Jobs.Run("<Log Format='only' />", Workspace(), new RecordingLog()));
+            DataObject workspace = Workspace();
+            RecordingLog log = new RecordingLog();
+
+            Jobs.Run("<Move Source='xn:/Queue/Item' Target='xs:/Target' />" +
+                "<Log Format='{1} moved' A1='xe:to-string(count(/Target/Item), \"D3\")' />" +
+                "<Remove Source='xn:/Target/Item' />", workspace, log);
+
+            Assert.Equal(new[] { "003 moved" }, log.Lines);
+            Assert.Empty(workspace.Children[1].Children);
+            Assert.Empty(workspace.Children[2].Children);
+        }
+
+        [Fact]
+        public void QuitAndBreakEndTheJobWithTheirCodes()
+        {
+            RecordingLog log = new RecordingLog();
+            Assert.Equal(999888, Jobs.Run("<Quit UI='true' /><Log Format='never' />", Workspace(), log));
+            Assert.Equal(999888, Jobs.Run("<While Test='xe:true()'><Quit UI='true' /></While><Log Format='never' />", Workspace(), log));
+            Assert.Equal(999, Jobs.Run("<While Test='xe:true()'><Quit /></While><Log Format='never' />", Workspace(), log));
+            Assert.Equal(999, Jobs.Run("<f:Create Name='m' Path='Memory'><Break /></f:Create><Log Format='never' />", Workspace(), log));
+            Assert.Equal(0, Jobs.Run("<Log Format='only' />", Workspace(), log));
+            Assert.Equal(new[] { "only" }, log.Lines);
         }
 
         [Theory]

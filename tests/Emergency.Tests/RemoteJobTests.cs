@@ -48,24 +48,25 @@ namespace Emergency.Tests
 
         /// <summary>
         /// A navigator for a device of its own, with a responder that answers every request with
-        /// the given text, or not at all for null.
+        /// the given text, or not at all for null; the test also gets a way to send the device
+        /// an answer of its own.
         /// </summary>
-        private static Exception FirstMoveFails(Func<string, string> answer)
+        private static void WithNavigator(Func<string, string> answer, Action<MqttSubscriberNavigator, Action<string>> test)
         {
             string device = "test" + Guid.NewGuid().ToString("N");
             IMqttClient deviceClient = Local.ConnectToBroker(device);
             IMqttClient responder = Local.ConnectToBroker(device + "-server");
+            Func<string, System.Threading.Tasks.Task> send = reply => responder.PublishBinaryAsync("em/" + device + "/job", Encoding.UTF8.GetBytes(reply), MqttQualityOfServiceLevel.AtMostOnce);
             responder.ApplicationMessageReceivedAsync += e =>
             {
                 string reply = answer(Encoding.UTF8.GetString(e.ApplicationMessage.Payload));
-                return (reply == null) ? System.Threading.Tasks.Task.CompletedTask
-                    : responder.PublishBinaryAsync("em/" + device + "/job", Encoding.UTF8.GetBytes(reply), MqttQualityOfServiceLevel.AtMostOnce);
+                return (reply == null) ? System.Threading.Tasks.Task.CompletedTask : send(reply);
             };
             responder.SubscribeAsync("em/" + device + "/reqjob", MqttQualityOfServiceLevel.AtMostOnce).Wait();
             MqttSubscriberNavigator navigator = new MqttSubscriberNavigator(deviceClient);
             try
             {
-                return Assert.ThrowsAny<Exception>(() => navigator.MoveToParent());
+                test(navigator, reply => send(reply).Wait());
             }
             finally
             {
@@ -75,12 +76,32 @@ namespace Emergency.Tests
             }
         }
 
+        private static Exception FirstMoveFails(Func<string, string> answer)
+        {
+            Exception failure = null;
+            WithNavigator(answer, (navigator, send) => failure = Assert.ThrowsAny<Exception>(() => navigator.MoveToParent()));
+            return failure;
+        }
+
         [Fact]
         public void NavigatorRefusesMissingAndForeignAnswers()
         {
             Assert.Equal("MQTT timeout", FirstMoveFails(request => null).Message);
             Assert.Equal("MQTT changedMsg has wrong id", FirstMoveFails(request => "ID0000FFFF|MoveToParent|False|Root||-|0").Message);
             Assert.Equal("MQTT result has wrong format", FirstMoveFails(request => request + "|Maybe").Message);
+        }
+
+        [Fact]
+        public void AnAnswerAfterItsTimeoutIsDroppedAndTheNextMoveGetsItsOwn()
+        {
+            WithNavigator(request => request + "|False|Root|||+|0", (navigator, send) =>
+            {
+                send("ID000000FF|MoveToParent|False|Root|||+|0");
+                System.Threading.Thread.Sleep(500);
+                Assert.Equal("MQTT other request active", Assert.ThrowsAny<Exception>(() => navigator.MoveToParent()).Message);
+                Assert.False(navigator.MoveToParent());
+                Assert.Equal(System.Xml.XPath.XPathNodeType.Root, navigator.NodeType);
+            });
         }
     }
 }

@@ -14,6 +14,7 @@ namespace Prisatro.Data
         protected class Item
         {
             public string Name;
+            public string NamespaceURI;
             public string Value;
             public Item Parent;
             public Item Previous;
@@ -97,9 +98,8 @@ namespace Prisatro.Data
         {
             get
             {
-                // The lookup uses the base navigator's current position, which may differ from the
-                // cached item being replayed.
-                return baseNavigator.LookupNamespace(Prefix);
+                // Recorded with the item, since the base navigator may be elsewhere during replay.
+                return CurrentItem.NamespaceURI;
             }
         }
         public override string Prefix
@@ -206,6 +206,7 @@ namespace Prisatro.Data
                 item.Parent = currentItem;
                 currentItem.FirstAttribute = item;
                 currentItem = item;
+                item.NamespaceURI = baseNavigator.LookupNamespace(Prefix);
                 return true;
             }
             // A failed move records an All sentinel so that replay can report "no attributes"
@@ -220,7 +221,8 @@ namespace Prisatro.Data
 
         public override bool MoveToFirstChild()
         {
-            return MoveToFirstChild(false);
+            // During a replay the cached children are used.
+            return MoveToFirstChild(cacheLevel > 0);
         }
         /// <param name="tryCache">Try using Cached Nodes first, if possible</param>
         /// <returns></returns>
@@ -255,6 +257,7 @@ namespace Prisatro.Data
                 item = new Item();
                 item.NodeType = baseNavigator.NodeType;
                 item.Name = baseNavigator.Name;
+                item.Value = baseNavigator.Value;
                 item.Parent = currentItem;
                 // Known absences are recorded at once as sentinels, so leaf elements count as
                 // complete for CheckForEnds.
@@ -278,6 +281,7 @@ namespace Prisatro.Data
                 // that branch.
                 currentItem.FirstChild = item;
                 currentItem = item;
+                item.NamespaceURI = baseNavigator.LookupNamespace(Prefix);
                 return true;
             }
             Item item4;
@@ -300,6 +304,11 @@ namespace Prisatro.Data
 
         public override bool MoveToNext()
         {
+            // An attribute has no siblings; its Next link holds the following attribute.
+            if (currentItem != null && currentItem.NodeType == XPathNodeType.Attribute)
+            {
+                return false;
+            }
             if (currentItem != null && cacheLevel > 0 && currentItem.Next != null)
             {
                 if (currentItem.Next.NodeType == XPathNodeType.All)
@@ -324,6 +333,7 @@ namespace Prisatro.Data
                 item = new Item();
                 item.NodeType = baseNavigator.NodeType;
                 item.Name = baseNavigator.Name;
+                item.Value = baseNavigator.Value;
                 // A sibling shares the parent of the current item, and Previous links back to the
                 // current item, although MoveToPrevious does not use it.
                 item.Parent = currentItem.Parent;
@@ -346,6 +356,7 @@ namespace Prisatro.Data
                 }
                 currentItem.Next = item;
                 currentItem = item;
+                item.NamespaceURI = baseNavigator.LookupNamespace(Prefix);
                 return true;
             }
             Item item4;
@@ -395,6 +406,7 @@ namespace Prisatro.Data
                 item.Previous = currentItem;
                 currentItem.Next = item;
                 currentItem = item;
+                item.NamespaceURI = baseNavigator.LookupNamespace(Prefix);
                 return true;
             }
             Item item2;
@@ -439,6 +451,7 @@ namespace Prisatro.Data
                 {
                     Item item = new Item();
                     item.NodeType = XPathNodeType.Root;
+                    item.Name = baseNavigator.Name;
                     this.rootItem = item;
                     this.currentItem = item;
                     return result;

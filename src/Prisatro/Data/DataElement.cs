@@ -68,9 +68,7 @@ namespace Prisatro.Data
             this.children = this.CreateChildrens();
             foreach (DataAttribute a in navElement.attributes)
                 attributes.Add(a);
-            // Each child is cast to DataElement, so any IDataElement child of another type throws
-            // InvalidCastException.
-            foreach (DataElement e in navElement.children)
+            foreach (IDataElement e in navElement.children)
                 children.Add(e);
 
             // The copy keeps the source's ElementId, so AddChild treats the copy and the original
@@ -166,10 +164,11 @@ namespace Prisatro.Data
             DataAttribute dAttr = attributes.FirstOrDefault(m => m.Name.Equals(name));
             if (value == null)
             {
-                // Setting null removes the attribute and raises no PropertyChanged event.
+                // Setting null removes the attribute and raises PropertyChanged.
                 if (dAttr != null)
                 {
                     attributes.Remove(dAttr);
+                    OnPropertyChanged(name);
                 }
             }
             else

@@ -504,7 +504,14 @@ namespace Prisatro.Data
                     return true;
                 }
 
-                return (childNavigator.MoveToParent());
+                // The nested document's root was passed over on the way down, so the way up
+                // passes over it too and returns to the owning node.
+                bool moved = childNavigator.MoveToParent();
+                if (childNavigator.NodeType == XPathNodeType.Root)
+                {
+                    childNavigator = null;
+                }
+                return moved;
             }
 
             if (attributeIndex != -1)
@@ -552,9 +559,9 @@ namespace Prisatro.Data
                 else
                 {
                     this.node = other2.node;
-                    // The child navigator is shared here, not cloned, so later moves on either
-                    // navigator also move the other's nested view.
-                    this.childNavigator = other2.childNavigator;
+                    // The child navigator is cloned, not shared, so moving one navigator never
+                    // moves the other's nested view.
+                    this.childNavigator = (other2.childNavigator != null) ? other2.childNavigator.Clone() : null;
                     this.attributeIndex = other2.attributeIndex;
                     return true;
                 }
@@ -570,8 +577,10 @@ namespace Prisatro.Data
 
         public override bool IsSamePosition(System.Xml.XPath.XPathNavigator other)
         {
-            // Only name and ElementId are compared; attribute index and nested view are ignored.
-            if ((other is DataNavigator) && (node.Name == ((DataNavigator)other).node.Name) && (node.ElementId == ((DataNavigator)other).node.ElementId))
+            // Name, ElementId, attribute index and the nested view's position are compared.
+            if ((other is DataNavigator) && (node.Name == ((DataNavigator)other).node.Name) && (node.ElementId == ((DataNavigator)other).node.ElementId)
+                && (attributeIndex == ((DataNavigator)other).attributeIndex)
+                && ((childNavigator == null) ? (((DataNavigator)other).childNavigator == null) : (((DataNavigator)other).childNavigator != null && childNavigator.IsSamePosition(((DataNavigator)other).childNavigator))))
             {
                 return true;
             }
@@ -586,6 +595,11 @@ namespace Prisatro.Data
                 if (childNavigator != null)
                 {
                     return childNavigator.HasChildren;
+                }
+
+                if (attributeIndex != -1)
+                {
+                    return false;
                 }
 
                 if (node.Children != null && node.Children.Count > 0)
@@ -633,6 +647,14 @@ namespace Prisatro.Data
                 throw new InvalidOperationException();
             }
 
+            // On an attribute only the attribute is removed, and the navigator returns to its element.
+            if (attributeIndex != -1)
+            {
+                node.SetAttribute(node.GetAttributes()[attributeIndex].Name, null);
+                attributeIndex = -1;
+                return;
+            }
+
             // Throws on the root, whose Parent is null.
             System.Collections.ObjectModel.Collection<IDataElement> children = node.Parent.Children;
             int index = children.IndexOf(node);
@@ -642,8 +664,9 @@ namespace Prisatro.Data
                 throw new Exception("Self not found in Parent.Children");
             }
 
-            // The navigator still points at the removed node after this call.
+            // The navigator moves to the parent of the removed node.
             children.RemoveAt(index);
+            node = node.Parent;
         }
 
         #endregion
@@ -758,8 +781,8 @@ namespace Prisatro.Data
                 }
                 else
                 {
-                    // Throws NullReferenceException on a null argument.
-                    return arg.ToString();
+                    // A null argument gives an empty string.
+                    return (arg != null) ? arg.ToString() : string.Empty;
                 }
             }
         }

@@ -34,6 +34,7 @@ namespace Prisatro.Data
         private XPathNavigator childNavigator; // Used as a cache to imprough performance
         private int attributeIndex = -1;
         private int namespaceIndex = -1;
+        private const string XmlnsNamespace = "http://www.w3.org/2000/xmlns/";
         #endregion
         #region Ctor
 
@@ -118,10 +119,6 @@ namespace Prisatro.Data
                 }
                 else if (node.NodeType == XmlNodeType.Document)
                 { // If we're in the document node, return root
-                    return XPathNodeType.Root;
-                }
-                else if (node.ParentNode.NodeType == XmlNodeType.Document)
-                { // If the parent node was the document, return root
                     return XPathNodeType.Root;
                 }
                 else if (root == null)
@@ -398,10 +395,10 @@ namespace Prisatro.Data
                 return childNavigator.GetAttribute(localName, namespaceURI);
             }
             // HasAttributes is false on an attribute or namespace position, so this lookup only
-            // runs on an element. The lookup is by name alone and namespaceURI is ignored.
+            // runs on an element. The lookup is by local name and namespace URI.
             if (this.HasAttributes)
             { // If we have attributes, attempt to get the correct one.
-                XmlAttribute attribute = this.node.Attributes[localName];
+                XmlAttribute attribute = this.node.Attributes[localName, namespaceURI];
                 if (attribute != null)
                 { // If the attribute is not null (meaning we found it), return its value
                     return attribute.Value;
@@ -473,10 +470,12 @@ namespace Prisatro.Data
             {
                 throw new Exception("Node doesnot provide Attributes");
             }
-            // SetAttribute with a local name only, so prefix and namespaceURI are not applied.
+            // The attribute keeps its prefix and namespaceURI.
             if (this.node is XmlElement)
             {
-                ((XmlElement)node).SetAttribute(localName, value);
+                XmlAttribute attribute = this.root.CreateAttribute(prefix, localName, namespaceURI);
+                attribute.Value = value;
+                ((XmlElement)node).SetAttributeNode(attribute);
                 return;
             }
             throw new NotImplementedException();
@@ -487,19 +486,19 @@ namespace Prisatro.Data
         {
             if (childNavigator != null)
             { // Send to our child navigator
-                // The namespaceScope argument is dropped when forwarding, so the child navigator
-                // uses its default scope.
-                return childNavigator.MoveToFirstNamespace();
+                return childNavigator.MoveToFirstNamespace(namespaceScope);
             }
             if (this.attributeIndex != -1)
             { // We can't move from an attribute
                 return false;
             }
-            // This reads the document element's attributes regardless of the current node, and
-            // throws if the document has no document element.
-            if (this.root.DocumentElement.Attributes != null && root.DocumentElement.Attributes.Count > 0)
-            { // If we have namespaces, set our namespace index to 0.
-                this.namespaceIndex = 0; // Really this is the first namepace in collection
+            // This reads the document element's namespace declarations regardless of the current
+            // node, and throws if the document has no document element.
+            int index = 0;
+            while (index < root.DocumentElement.Attributes.Count && root.DocumentElement.Attributes[index].NamespaceURI != XmlnsNamespace) { index++; }
+            if (index < root.DocumentElement.Attributes.Count)
+            { // If we have namespaces, set our namespace index to the first one.
+                this.namespaceIndex = index; // Really this is the first namepace in collection
                 return true;
             }
             else
@@ -518,11 +517,13 @@ namespace Prisatro.Data
             { // We can't move from an attribute
                 return false;
             }
-            // This uses the same index scheme as MoveToFirstNamespace: -1 moves to 0, and it stops
-            // at the last attribute of the document element.
-            if (this.root.DocumentElement.Attributes.Count > this.namespaceIndex + 1)
-            { // If we have more namespaces, increment our index.
-                this.namespaceIndex++;
+            // This uses the same index scheme as MoveToFirstNamespace, passing over the attributes
+            // of the document element that declare no namespace.
+            int index = this.namespaceIndex + 1;
+            while (index < root.DocumentElement.Attributes.Count && root.DocumentElement.Attributes[index].NamespaceURI != XmlnsNamespace) { index++; }
+            if (index < root.DocumentElement.Attributes.Count)
+            { // If we have more namespaces, move our index to the next one.
+                this.namespaceIndex = index;
                 return true;
             }
             else
@@ -662,7 +663,7 @@ namespace Prisatro.Data
                 return true;
             }
             // From the document node this returns false. From the document element it moves to the
-            // document, which NodeType also reports as Root.
+            // document, which NodeType reports as Root.
             if (this.node.ParentNode != null && this.node.NodeType != XmlNodeType.Document)
             { // If the parent node isn't the document, we're safe
                 this.node = this.node.ParentNode;
@@ -698,9 +699,8 @@ namespace Prisatro.Data
                     throw new ArgumentException("Not same root node");
                 }
                 this.node = castOther.node;
-                // The child navigator is shared by reference, not cloned, so later moves on either
-                // navigator move both.
-                this.childNavigator = castOther.childNavigator; // This may be a bit off
+                // The child navigator is cloned, so moving one navigator does not move the other.
+                this.childNavigator = (castOther.childNavigator != null) ? castOther.childNavigator.Clone() : null;
                 this.attributeIndex = castOther.attributeIndex;
                 this.namespaceIndex = castOther.namespaceIndex;
                 return true;
@@ -717,13 +717,13 @@ namespace Prisatro.Data
 
         public override bool IsSamePosition(XPathNavigator other)
         {
-            // The childNavigator is not compared, so two navigators in different cached child
-            // positions can compare as the same.
+            // The cached child navigators' positions are compared too.
             if (other is SimpleXmlNavigator &&
                 this.node == ((SimpleXmlNavigator)other).node &&
                 this.node.Name == ((SimpleXmlNavigator)other).node.Name &&
                 this.attributeIndex == ((SimpleXmlNavigator)other).attributeIndex &&
-                this.namespaceIndex == ((SimpleXmlNavigator)other).namespaceIndex)
+                this.namespaceIndex == ((SimpleXmlNavigator)other).namespaceIndex &&
+                ((this.childNavigator == null) ? (((SimpleXmlNavigator)other).childNavigator == null) : (((SimpleXmlNavigator)other).childNavigator != null && this.childNavigator.IsSamePosition(((SimpleXmlNavigator)other).childNavigator))))
             {
                 return true;
             }
@@ -765,8 +765,7 @@ namespace Prisatro.Data
             { // We're not in the correct navigator position, error
                 throw new InvalidOperationException();
             }
-            // A cached child position or an attribute or namespace position fails here. So does
-            // the document element, since NodeType reports it as Root.
+            // A cached child position or an attribute or namespace position fails here.
             if (this.NodeType != XPathNodeType.Element)
             { // we can't replace a node we're not in.
                 throw new InvalidOperationException();
@@ -790,9 +789,20 @@ namespace Prisatro.Data
             { // We're not in the correct navigator position, error
                 throw new InvalidOperationException();
             }
-            // After removal the navigator still points at the detached node, and later
-            // parent-based calls such as NodeType will throw.
-            this.node.ParentNode.RemoveChild(this.node);
+            if (this.attributeIndex != -1)
+            { // Remove only the attribute and move back to its element
+                this.node.Attributes.RemoveAt(this.attributeIndex);
+                this.attributeIndex = -1;
+                return;
+            }
+            if (this.namespaceIndex != -1)
+            { // A namespace node cannot be deleted
+                throw new InvalidOperationException();
+            }
+            // After removal the navigator moves to the parent of the deleted node.
+            XmlNode parent = this.node.ParentNode;
+            parent.RemoveChild(this.node);
+            this.node = parent;
         }
         #endregion
 

@@ -154,8 +154,13 @@ namespace Prisatro.Job
             }
 
             // Numeric values are formatted with the .NET format string, for example 42 with "D5"
-            // gives "00042"; any other type ignores the format.
-            if (toString is long)
+            // gives "00042", also as an XPath number (a double) without fraction; any other type
+            // ignores the format.
+            if (toString is double && (double)toString == Math.Floor((double)toString))
+            {
+                return ((long)(double)toString).ToString(strFormat);
+            }
+            else if (toString is long)
             {
                 return ((long)toString).ToString(strFormat);
             }

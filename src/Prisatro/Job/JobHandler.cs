@@ -55,7 +55,7 @@ namespace Prisatro.Job
 
         /// <summary>
         /// Returns 0 after the last sibling; 999 for break or quit and 999888 for quit with UI, and
-        /// that value propagates out of while loops.
+        /// a quit's value propagates out of while loops.
         /// </summary>
         private int Run(XPathNavigator jobsNavigator, XPathNavigator workspace, object source)
         {
@@ -79,6 +79,11 @@ namespace Prisatro.Job
                     attributes.Add("Base", source);
                     if (jobNavigator.MoveToFirstAttribute())
                     {
+                        // A step whose attribute failed left its variables behind; AddParam throws
+                        // on a name that exists.
+                        this.jobContext.ArgList.RemoveParam("current-node", "");
+                        this.jobContext.ArgList.RemoveParam("special-node", "");
+                        this.jobContext.ArgList.RemoveParam("current-nodes", "");
                         if (source is XPathNavigator)
                         {
                             // The current source is exposed as variables only while this step's
@@ -143,11 +148,14 @@ namespace Prisatro.Job
                         if (jobNavigator.MoveToFirstChild())
                         {
                             // An element with children gets Begin/End calls around a recursive run
-                            // of its children, using Base as their source.
+                            // of its children, using Base as their source; a break or quit among
+                            // them ends this block and is handed on after the End call.
                             Handler[nsURI].ExecuteJob("Begin" + localName, attributes);
-                            Run(jobNavigator, workspace, attributes["Base"]);
+                            int result = Run(jobNavigator, workspace, attributes["Base"]);
                             jobNavigator.MoveToParent();
                             Handler[nsURI].ExecuteJob("End" + localName, attributes);
+                            if (result != 0)
+                            { return result; }
                         }
                         else
                         {
@@ -206,15 +214,17 @@ namespace Prisatro.Job
                                         else if (attributes["Source"] is XPathNodeIterator)
                                         {
                                             _sources = (XPathNodeIterator)attributes["Source"];
-                                            // Nodes are deleted while the iterator is advancing;
+                                            // The matches are taken before any is deleted, since a
+                                            // deletion changes the tree that the iterator walks;
                                             // progress is printed every 100 positions.
-                                            while (_sources.MoveNext())
+                                            List<XPathNavigator> matches = _sources.Cast<XPathNavigator>().Select(found => found.Clone()).ToList();
+                                            for (int position = 1; position <= matches.Count; position++)
                                             {
-                                                _source = _sources.Current;
+                                                _source = matches[position - 1];
                                                 _source.DeleteSelf();
                                                 _source = null;
-                                                if (_sources.CurrentPosition % 100 == 0)
-                                                { Console.WriteLine("Remove: {0}", _sources.CurrentPosition); }
+                                                if (position % 100 == 0)
+                                                { Console.WriteLine("Remove: {0}", position); }
                                             }
                                         }
                                         else
@@ -273,9 +283,11 @@ namespace Prisatro.Job
                                             {
                                                 _parent = (DataElement)_target.UnderlyingObject;
                                                 _sources = (XPathNodeIterator)attributes["Source"];
-                                                while (_sources.MoveNext())
+                                                // The matches are taken before any is moved, since a
+                                                // move changes the tree that the iterator walks.
+                                                foreach (XPathNavigator match in _sources.Cast<XPathNavigator>().Select(found => found.Clone()).ToList())
                                                 {
-                                                    _source = _sources.Current;
+                                                    _source = match;
                                                     DataElement _source2 = (DataElement)_source.UnderlyingObject;
                                                     // The node is detached from the tree first, then
                                                     // reattached under the target's children.
@@ -349,6 +361,9 @@ namespace Prisatro.Job
 
                                             if (runWhileLoop)
                                             {
+                                                // A quit in the loop (allowed only where the loop runs
+                                                // on the workspace) ends the job, a break only the loop.
+                                                bool quitAllowed = whileSource is XPathNavigator && ((XPathNavigator)whileSource).IsSamePosition(workspace);
                                                 if (attributes.GetBoolean("RunFromCache", false) && (jobNavigator as CachedNavigator) != null)
                                                 {
                                                     CachedNavigator cachedNav = (jobNavigator as CachedNavigator);
@@ -357,6 +372,8 @@ namespace Prisatro.Job
                                                     cachedNav.MoveToParent();
                                                     if (result == 0)
                                                     { }
+                                                    else if (result == 999888 || quitAllowed)
+                                                    { return result; }
                                                     else
                                                     { break; }
                                                 }
@@ -365,6 +382,8 @@ namespace Prisatro.Job
                                                     jobNavigator.MoveToFirstChild();
                                                     int result = Run(jobNavigator, workspace, whileSource);
                                                     jobNavigator.MoveToParent();
+                                                    if (result == 999888 || (result != 0 && quitAllowed))
+                                                    { return result; }
                                                     if (result != 0)
                                                     { break; }
                                                 }

@@ -48,9 +48,11 @@ namespace Prisatro.Job
                     using (Stream localStream = new FileStream(attributes.GetString("Path", null), FileMode.Open))
                     {
                         bytes = new byte[localStream.Length];
-                        // A single Read call may return fewer bytes than the file length, and
-                        // files over 2 GB cannot fit the int length.
-                        localStream.Read(bytes, 0, (int)localStream.Length);
+                        // Read is called until the file is read, since one call may return fewer
+                        // bytes; files over 2 GB cannot fit the int length.
+                        int offset = 0, read;
+                        while (offset < bytes.Length && (read = localStream.Read(bytes, offset, bytes.Length - offset)) > 0)
+                        { offset += read; }
                         localStream.Close();
                     }
                 }

@@ -142,9 +142,11 @@ namespace Prisatro.Application.Config
                 {
                     throw new KeyNotFoundException();
                 }
-                // Trailing slashes are removed and the path made absolute, for example " C:\Temp\
-                // " gives "C:\Temp". A relative path resolves against the current directory.
-                return Path.GetFullPath(path.Trim().TrimEnd(new char[] { '\\', '/' }));
+                // The path is made absolute and trailing slashes are removed, for example " C:\Temp\
+                // " gives "C:\Temp"; a drive root such as "C:\" keeps its slash. A relative path
+                // resolves against the current directory.
+                path = Path.GetFullPath(path.Trim());
+                return (path.Length > Path.GetPathRoot(path).Length) ? path.TrimEnd(new char[] { '\\', '/' }) : path;
             }
             catch (KeyNotFoundException)
             {
@@ -152,7 +154,8 @@ namespace Prisatro.Application.Config
                 {
                     string path = keyNotFoundValue;
                     // The fallback is normalised the same way as a stored value.
-                    return Path.GetFullPath(path.Trim().TrimEnd(new char[] { '\\', '/' }));
+                    path = Path.GetFullPath(path.Trim());
+                    return (path.Length > Path.GetPathRoot(path).Length) ? path.TrimEnd(new char[] { '\\', '/' }) : path;
                 }
                 throw;
             }

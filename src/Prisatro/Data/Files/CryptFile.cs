@@ -116,10 +116,17 @@ namespace Prisatro.Data.Files
                 using (FileStream cache = new FileStream(cachePath, FileMode.Create, FileAccess.Write))
                 {
                     // The parent stream is disposed here, so the parent cannot be read again
-                    // without reopening it.
+                    // without reopening it. With inverse set, reading encrypts.
                     using (Stream source = this.ParentStream.Stream)
                     {
-                        crypt.Decrypt(source, cache);
+                        if (inverse)
+                        {
+                            crypt.Encrypt(source, cache);
+                        }
+                        else
+                        {
+                            crypt.Decrypt(source, cache);
+                        }
                     }
                 }
 
@@ -164,10 +171,18 @@ namespace Prisatro.Data.Files
                     // Выполняем шифрацию файла из кэша
                     using (FileStream cache = new FileStream(cachePath, FileMode.Open, FileAccess.Read))
                     {
-                        // The parent's stream is disposed after encryption as well.
+                        // The parent's stream is disposed after encryption as well. With inverse
+                        // set, writing decrypts.
                         using (Stream target = this.ParentStream.Stream)
                         {
-                            crypt.Encrypt(cache, target);
+                            if (inverse)
+                            {
+                                crypt.Decrypt(cache, target);
+                            }
+                            else
+                            {
+                                crypt.Encrypt(cache, target);
+                            }
                         }
                     }
 

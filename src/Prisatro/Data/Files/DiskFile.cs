@@ -58,9 +58,9 @@ namespace Prisatro.Data.Files
             get
             {
                 // Директория не имеет размера
-                if (fileInfo.Attributes == FileAttributes.Directory)
+                if (Directory.Exists(fileInfo.FullName))
                 {
-                    return Directory.Exists(fileInfo.FullName);
+                    return true;
                 }
 
                 // Обновление свойств FileInfo
@@ -74,7 +74,7 @@ namespace Prisatro.Data.Files
             get
             {
                 // Директория не имеет размера
-                if (fileInfo.Attributes == FileAttributes.Directory)
+                if (Directory.Exists(fileInfo.FullName))
                 {
                     return 0;
                 }
@@ -136,7 +136,8 @@ namespace Prisatro.Data.Files
 
         public void Delete()
         {
-            // A missing file is skipped silently; Exists is cached and not refreshed here.
+            // A missing file is skipped silently; Exists is refreshed first.
+            fileInfo.Refresh();
             if (fileInfo.Exists)
             {
                 fileInfo.Delete();

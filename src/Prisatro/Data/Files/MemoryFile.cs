@@ -117,9 +117,9 @@ namespace Prisatro.Data.Files
                 throw new InvalidOperationException("Opened for reading");
             }
 
-            // The first Create only marks the file as writable; existing content stays and writing
-            // starts at the current position.
-            if (openedForWriting == false)
+            // The first Create on the file's own writable stream only marks the file as writable;
+            // existing content stays and writing starts at the current position.
+            if (openedForWriting == false && memoryStream.CanWrite)
             {
                 // Открываем стрим для записи
                 // Записываем нового в старый
@@ -127,8 +127,8 @@ namespace Prisatro.Data.Files
                 return;
             }
 
-            // A second Create is accepted only after the previous write stream was closed, which
-            // clears CanWrite.
+            // A second Create is accepted only after the previous stream was closed, which clears
+            // CanWrite.
             if (memoryStream.CanWrite)
             {
                 throw new InvalidOperationException("Still opened for writing");
@@ -141,6 +141,7 @@ namespace Prisatro.Data.Files
             // position at the end so new data is appended.
             memoryStream = new MemoryStream();
             memoryStream.Write(buffer, 0, buffer.Length);
+            openedForWriting = true;
         }
 
         public void Open()
@@ -178,9 +179,10 @@ namespace Prisatro.Data.Files
         {
             if (memoryStream != null)
             {
-                // The stream is kept but closed, so Stream stays non-null while the open flags are
-                // set.
+                // The stream is kept but closed, so Stream stays non-null while writing is marked;
+                // a closed read ends reading, so the next Open reads again.
                 this.memoryStream.Close();
+                openedForReading = false;
             }
         }
     }

@@ -43,7 +43,8 @@ namespace Prisatro.Data.Files
 
         public virtual bool Exists
         {
-            get { return false; }
+            // The entry comes from the archive's central directory, so it exists.
+            get { return true; }
         }
 
         public virtual long Size
