@@ -15,8 +15,12 @@ namespace Emergency
         // Get computer SID
         public static SecurityIdentifier GetComputerSid()
         {
-            var propertyValues = new DirectoryEntry(string.Format("WinNT://{0},Computer", Environment.MachineName)).Children.Cast<DirectoryEntry>().First().InvokeGet("objectSID");
-            return new SecurityIdentifier(propertyValues as byte[], 0).AccountDomainSid;
+            using (DirectoryEntry computer = new DirectoryEntry(string.Format("WinNT://{0},Computer", Environment.MachineName)))
+            using (DirectoryEntry account = computer.Children.Cast<DirectoryEntry>().First())
+            {
+                var propertyValues = account.InvokeGet("objectSID");
+                return new SecurityIdentifier(propertyValues as byte[], 0).AccountDomainSid;
+            }
         }
 
         // Return a hardware identifier
@@ -83,9 +87,12 @@ namespace Emergency
                 {
                     //Get only the first CPU's ID
                     cpuInfo = mo.Properties["processorID"].Value.ToString();
+                    mo.Dispose();
                     break;
                 }
             }
+            moc.Dispose();
+            mc.Dispose();
 
             return cpuInfo;
         }

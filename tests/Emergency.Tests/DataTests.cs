@@ -130,7 +130,7 @@ namespace Emergency.Tests
             attribute.DeleteSelf();
             Assert.Equal(2, navigator.Select("/a/b").Count);
             second.DeleteSelf();
-            Assert.Equal(XPathNodeType.Element, second.NodeType);
+            Assert.Equal("a", second.Name);
             Assert.Equal("<a><b><c>text</c></b></a>", document.OuterXml);
         }
 
