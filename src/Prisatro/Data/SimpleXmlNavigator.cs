@@ -493,18 +493,10 @@ namespace Prisatro.Data
                 return false;
             }
             // This reads the document element's namespace declarations regardless of the current
-            // node, and throws if the document has no document element.
-            int index = 0;
-            while (index < root.DocumentElement.Attributes.Count && root.DocumentElement.Attributes[index].NamespaceURI != XmlnsNamespace) { index++; }
-            if (index < root.DocumentElement.Attributes.Count)
-            { // If we have namespaces, set our namespace index to the first one.
-                this.namespaceIndex = index; // Really this is the first namepace in collection
-                return true;
-            }
-            else
-            { // otherwise we can't move..
-                return false;
-            }
+            // node, and throws if the document has no document element. The search starts before
+            // the first attribute; where there is no declaration, the index stays -1.
+            this.namespaceIndex = -1;
+            return MoveToNextNamespace(namespaceScope);
         }
 
         public override bool MoveToNextNamespace(XPathNamespaceScope namespaceScope)
@@ -517,8 +509,8 @@ namespace Prisatro.Data
             { // We can't move from an attribute
                 return false;
             }
-            // This uses the same index scheme as MoveToFirstNamespace, passing over the attributes
-            // of the document element that declare no namespace.
+            // From -1 this finds the first namespace declaration of the document element, passing
+            // over its attributes that declare no namespace.
             int index = this.namespaceIndex + 1;
             while (index < root.DocumentElement.Attributes.Count && root.DocumentElement.Attributes[index].NamespaceURI != XmlnsNamespace) { index++; }
             if (index < root.DocumentElement.Attributes.Count)
