@@ -18,27 +18,27 @@ namespace Emergency {
    /// runs the function the user selects off the UI thread.
    /// </summary>
    static class Client {
-      public static Form1 Form123;
+      public static Form1 MainForm;
       public static bool _keepalive;
 
       public static int HandleMain() {
          _keepalive = true;
          Emergency emergency = CreateEmergency();
 
-         Form123 = new Form1();
-         Emergency.StatusUpdate += Form123.UpdateLog;
-         Form123.AddFunction("Internet Upload");
-         Form123.AddFunction("Internet Download");
-         Form123.AddFunction("USB");
-         Form123.AddFunction("Remote Job");
-         Form123.FunctionSelected += (sender, e) => {
-            Form123.SwitchToActivity(true);
+         MainForm = new Form1();
+         Emergency.StatusUpdate += MainForm.UpdateLog;
+         MainForm.AddFunction("Internet Upload");
+         MainForm.AddFunction("Internet Download");
+         MainForm.AddFunction("USB");
+         MainForm.AddFunction("Remote Job");
+         MainForm.FunctionSelected += (sender, e) => {
+            MainForm.SwitchToActivity(true);
             Thread function = new Thread(() => Run(emergency, e.Action));
             function.IsBackground = true;
             function.Start();
          };
 
-         Application.Run(Form123);
+         Application.Run(MainForm);
          emergency.Network.Stop();
          return 0;
       }
@@ -76,20 +76,20 @@ namespace Emergency {
                emergency.WaitForDisk(@"\RamDisk");
                emergency.DoUpdate();
             }
-            Form123.CloseForm();
+            MainForm.CloseForm();
             break;
          case "Remote Job":
             int result = 0;
             try {
-               result = RunRemoteJob(emergency, Form123);
+               result = RunRemoteJob(emergency, MainForm);
             } catch (Exception e) {
-               Form123.Error(e, "Remote Job failed");
+               MainForm.Error(e, "Remote Job failed");
             }
             if (result == 999888) {
-               Form123.Invoke(new MethodInvoker(Form123.SwitchToSelection));
+               MainForm.Invoke(new MethodInvoker(MainForm.SwitchToSelection));
             } else {
                MessageBox.Show("Remote Job ended\r\n\r\nShutdown next\r\nPress ENTER");
-               Form123.CloseForm();
+               MainForm.CloseForm();
             }
             break;
          }

@@ -54,7 +54,7 @@ namespace Emergency
 
                 if(MessageBox.Show(string.Format("Upload Data to Internet?\r\nMobile Phone ready?"), "Data Upload", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) ==DialogResult.No)
                 {
-                    Client.Form123.CloseForm();
+                    Client.MainForm.CloseForm();
                     return;
                 }
                
@@ -94,7 +94,7 @@ namespace Emergency
                 if (orderred.Length == 0)
                 {
                     MessageBox.Show("No files found!\r\nShutdown now!");
-                    Client.Form123.CloseForm();
+                    Client.MainForm.CloseForm();
                     return;
                 }
 
@@ -191,7 +191,7 @@ namespace Emergency
                             try
                             { req.Abort(); }
                             catch { }
-                            Client.Form123.CloseForm();
+                            Client.MainForm.CloseForm();
                             return;
                         }
                         catch
@@ -200,7 +200,7 @@ namespace Emergency
                             try
                             { req.Abort(); }
                             catch { }
-                            Client.Form123.CloseForm();
+                            Client.MainForm.CloseForm();
                             return;
                         }
 
@@ -210,7 +210,7 @@ namespace Emergency
                             try
                             { req.Abort(); }
                             catch { }
-                            Client.Form123.CloseForm();
+                            Client.MainForm.CloseForm();
                             return;
                         }
                         resp.Close();
@@ -238,7 +238,7 @@ namespace Emergency
             }
             finally
             {
-                Client.Form123.CloseForm();
+                Client.MainForm.CloseForm();
             }
         }
 
@@ -252,7 +252,7 @@ namespace Emergency
 
                 if(MessageBox.Show(string.Format("Download from Internet?\r\nMobile Phone ready?"), "Softwareupdate", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) ==DialogResult.No)
                 {
-                    Client.Form123.CloseForm();
+                    Client.MainForm.CloseForm();
                     return;
                 }
                 
@@ -332,7 +332,7 @@ namespace Emergency
                         try
                         { req.Abort(); }
                         catch { }
-                        Client.Form123.CloseForm();
+                        Client.MainForm.CloseForm();
                         return;
                     }
                     catch (Exception)
@@ -341,7 +341,7 @@ namespace Emergency
                         try
                         { req.Abort(); }
                         catch { }
-                        Client.Form123.CloseForm();
+                        Client.MainForm.CloseForm();
                         return;
                     }
 
@@ -352,7 +352,7 @@ namespace Emergency
                         { req.Abort(); }
                         catch
                         {}
-                        Client.Form123.CloseForm();
+                        Client.MainForm.CloseForm();
                         return;
                     }
 
@@ -414,7 +414,7 @@ namespace Emergency
                 MessageBox.Show(String.Format("ERROR!!\r\nDownload and copy failed, Step {0}\r\n\r\nShutdown next\r\nPress ENTER",step));
             }
 
-            Client.Form123.CloseForm();
+            Client.MainForm.CloseForm();
         }
 
         public bool DoUsb()

@@ -99,11 +99,11 @@ namespace Emergency.Tests
             Thread main = new Thread(() => { result = Client.HandleMain(); });
             main.SetApartmentState(ApartmentState.STA);
             main.Start();
-            for (int i = 0; i < 100 && (Client.Form123 == null || !Client.Form123.IsHandleCreated); i++)
+            for (int i = 0; i < 100 && (Client.MainForm == null || !Client.MainForm.IsHandleCreated); i++)
             {
                 Thread.Sleep(100);
             }
-            Form1 form = Client.Form123;
+            Form1 form = Client.MainForm;
             int functions = (int)form.Invoke(new Func<int>(() => form.FunctionCount));
             bool selectable = (bool)form.Invoke(new Func<bool>(() => form.CanSelectFunction));
             form.CloseForm();

@@ -27,7 +27,7 @@ namespace Emergency.Tests
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
             Directory.CreateDirectory("/RamDisk");
             Directory.CreateDirectory("/Temp");
-            Client.Form123 = new Form1();
+            Client.MainForm = new Form1();
         }
 
         public void Dispose()
