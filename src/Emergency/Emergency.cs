@@ -126,11 +126,11 @@ namespace Emergency
                     cfg.Load(@"\Storage Card\Programs\VPScan\VPScan.exe.xfg");
 
                     // Send TourCfg
-                    System.Xml.XmlNode start1 = cfg.GetXml("Tour.TourConfiguration", "applicationSettings/TourConfiguration");
+                    System.Xml.XmlNode tourConfig = cfg.GetXml("Tour.TourConfiguration", "applicationSettings/TourConfiguration");
                     hastourcfg = true;
-                    cfgcompany = start1.SelectSingleNode("@Company").Value;
-                    cfgname = start1.SelectSingleNode("@Name").Value;
-                    cfgversion = start1.SelectSingleNode("@Version").Value;
+                    cfgcompany = tourConfig.SelectSingleNode("@Company").Value;
+                    cfgname = tourConfig.SelectSingleNode("@Name").Value;
+                    cfgversion = tourConfig.SelectSingleNode("@Version").Value;
                 }
                 catch
                 {
@@ -159,9 +159,9 @@ namespace Emergency
                         }
 
                         Prisatro.Tools.CRC32 crc = new Prisatro.Tools.CRC32(Prisatro.Tools.CRC_POLYNOM.CRC32);
-                        uint x = crc.GetFromStream(zipfile);
+                        uint checksum = crc.GetFromStream(zipfile);
                         zipfile.Seek(0, SeekOrigin.Begin);
-                        req.Headers.Add("Content-CRC", x.ToString("x8"));
+                        req.Headers.Add("Content-CRC", checksum.ToString("x8"));
 
                         req.ContentLength = zipfile.Length;
                         req.ContentType = "application/octet-stream";
@@ -179,14 +179,14 @@ namespace Emergency
                         }
                         catch (WebException ex)
                         {
-                            HttpWebResponse resp2 = (HttpWebResponse)ex.Response;
-                            if (resp2.StatusCode == HttpStatusCode.NotFound)
+                            HttpWebResponse errorResponse = (HttpWebResponse)ex.Response;
+                            if (errorResponse.StatusCode == HttpStatusCode.NotFound)
                             {
                                 MessageBox.Show(String.Format("INFO:\r\nNo Update found, nothing to do\r\nShutdown"));
                             }
                             else
                             {
-                                MessageBox.Show(String.Format("Error HttpResponse: {0}\r\nShutdown", resp2.StatusCode));
+                                MessageBox.Show(String.Format("Error HttpResponse: {0}\r\nShutdown", errorResponse.StatusCode));
                             }
                             try
                             { req.Abort(); }
@@ -304,11 +304,11 @@ namespace Emergency
                         cfg.Load(@"\Storage Card\Programs\VPScan\VPScan.exe.xfg");
 
                         // Send TourCfg
-                        System.Xml.XmlNode start1 = cfg.GetXml("Tour.TourConfiguration", "applicationSettings/TourConfiguration");
+                        System.Xml.XmlNode tourConfig = cfg.GetXml("Tour.TourConfiguration", "applicationSettings/TourConfiguration");
 
-                        req.Headers.Add("TourCfg-Company", start1.SelectSingleNode("@Company").Value);
-                        req.Headers.Add("TourCfg-Name", start1.SelectSingleNode("@Name").Value);
-                        req.Headers.Add("TourCfg-Version", start1.SelectSingleNode("@Version").Value);
+                        req.Headers.Add("TourCfg-Company", tourConfig.SelectSingleNode("@Company").Value);
+                        req.Headers.Add("TourCfg-Name", tourConfig.SelectSingleNode("@Name").Value);
+                        req.Headers.Add("TourCfg-Version", tourConfig.SelectSingleNode("@Version").Value);
                     }
                     catch
                     {
@@ -320,14 +320,14 @@ namespace Emergency
                     }
                     catch (WebException ex)
                     {
-                        HttpWebResponse resp2 = (HttpWebResponse)ex.Response;
-                        if (resp2.StatusCode == HttpStatusCode.NotFound)
+                        HttpWebResponse errorResponse = (HttpWebResponse)ex.Response;
+                        if (errorResponse.StatusCode == HttpStatusCode.NotFound)
                         {
                             MessageBox.Show(String.Format("INFO:\r\nNo Update found, nothing to do\r\nShutdown"));
                         }
                         else
                         {
-                            MessageBox.Show(String.Format("Error HttpResponse: {0}\r\nShutdown", resp2.StatusCode));
+                            MessageBox.Show(String.Format("Error HttpResponse: {0}\r\nShutdown", errorResponse.StatusCode));
                         }
                         try
                         { req.Abort(); }
@@ -448,9 +448,7 @@ namespace Emergency
             int current = 0;
             string zipname = TempFile + current + TempEnding;
 
-            const CryptAlgorithm alg = CryptAlgorithm.Sync;
-
-            Crypt crypt = new Crypt(alg);
+            Crypt crypt = new Crypt(CryptAlgorithm.Sync);
             ZipStorer zip = ZipStorer.Create(zipname, "");
 
             string lastfile = orderedlist[orderedlist.Count-1];
@@ -563,11 +561,10 @@ namespace Emergency
             }
 
             // Sort filelist by LastWriteTime desc
-            FileInfo[] f1 = (from x in filelist orderby x.LastWriteTime descending select x).ToArray();
+            FileInfo[] sorted = (from x in filelist orderby x.LastWriteTime descending select x).ToArray();
 
             // Convert FileInfo[] to string[] (filenames)
-            string[] orderred = f1.Select(a => a.FullName).ToArray();
-            return orderred;
+            return sorted.Select(a => a.FullName).ToArray();
         }
 
         /// <summary>
@@ -621,8 +618,7 @@ namespace Emergency
             }
 
             // Calculate Partsize
-            long ps = GetPartsize(avail, 10, 4194304);
-            partsize = ps;
+            partsize = GetPartsize(avail, 10, 4194304);
             if (StatusUpdate != null)
             {
                 StatusUpdate("Calculated file size: " + partsize + "\r\n");
