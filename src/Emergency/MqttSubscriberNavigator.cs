@@ -38,7 +38,6 @@ namespace Emergency {
       Task MqttClient_ApplicationMessageReceivedAsync(MqttApplicationMessageReceivedEventArgs arg) {
          string topic = arg.ApplicationMessage.Topic;
          if (topic.StartsWith("em/") && topic.EndsWith("/job")) {
-            string deviceName = topic.Substring(3, topic.Length - 3 - 4);
             string info = Encoding.UTF8.GetString(arg.ApplicationMessage.Payload, 0, arg.ApplicationMessage.Payload.Length);
             int sep1 = info.IndexOf('|');
             int sep2 = info.IndexOf('|', sep1 + 1);

@@ -13,8 +13,7 @@ namespace Emergency
         public Service(string name, string[] attributeNames, IDataElement parentElement)
             : base(name, attributeNames, parentElement)
         {
-            ServiceController ctrl = (from s in ServiceController.GetServices() where s.ServiceName == name select s).FirstOrDefault();
-            controller = ctrl;
+            controller = (from s in ServiceController.GetServices() where s.ServiceName == name select s).FirstOrDefault();
         }
 
         public Service(ServiceController service, string[] attributeNames, IDataElement parentElement)

@@ -29,9 +29,9 @@ namespace Emergency
                     }
                     else
                     {
-                        DataElement directory = attributes.GetObject<DataElement>("Base");
-                        Service folder = new Service(attributes.GetString("Name"), null, directory);
-                        directory.AddChild(folder);
+                        DataElement parent = attributes.GetObject<DataElement>("Base");
+                        Service service = new Service(attributes.GetString("Name"), null, parent);
+                        parent.AddChild(service);
                     }
                     break;
 
