@@ -546,7 +546,7 @@ namespace Device
             {
                 bluetoothClient = new BluetoothClient();
                 try { bluetoothClient.Connect(Address, service); }
-                catch (System.Net.Sockets.SocketException se) { if (se.ErrorCode != 10056) { throw; } }
+                catch (System.Net.Sockets.SocketException se) { if (se.SocketErrorCode != System.Net.Sockets.SocketError.IsConnected) { throw; } }
 
                 byte[] dbuf = System.Text.Encoding.ASCII.GetBytes("AT\r");
                 // "AT\r" is 3 bytes; a shorter send counts as failure.
@@ -676,7 +676,7 @@ namespace Device
             {
                 bluetoothClient = new BluetoothClient();
                 try { bluetoothClient.Connect(Address, service); }
-                catch (System.Net.Sockets.SocketException se) { if (se.ErrorCode != 10056) { throw se; } } // Non-error ignored 
+                catch (System.Net.Sockets.SocketException se) { if (se.SocketErrorCode != System.Net.Sockets.SocketError.IsConnected) { throw se; } } // Non-error ignored 
 
                 byte[] dbuf = System.Text.Encoding.ASCII.GetBytes("AT\r");
                 if (bluetoothClient.Client.Send(dbuf) != 3) { throw new Exception("Error send AT-Command"); }
@@ -716,7 +716,7 @@ namespace Device
                 try {
                     bluetoothClient.Connect(Address, service);
                 }
-                catch (System.Net.Sockets.SocketException se) { if (se.ErrorCode != 10056) { throw se; } }
+                catch (System.Net.Sockets.SocketException se) { if (se.SocketErrorCode != System.Net.Sockets.SocketError.IsConnected) { throw se; } }
 
                 // Empfangspuffer lesen
                 if (bluetoothClient.Client.Available > 0)
