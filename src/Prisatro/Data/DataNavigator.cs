@@ -549,20 +549,20 @@ namespace Prisatro.Data
         {
             if (other is DataNavigator)
             {
-                DataNavigator other2 = (DataNavigator)other;
+                DataNavigator otherNavigator = (DataNavigator)other;
                 // Navigators over different trees cannot share positions; this is reported as an
                 // error, not as a false return.
-                if (other2.root != root)
+                if (otherNavigator.root != root)
                 {
                     throw new ArgumentException("Not same root node");
                 }
                 else
                 {
-                    this.node = other2.node;
+                    this.node = otherNavigator.node;
                     // The child navigator is cloned, not shared, so moving one navigator never
                     // moves the other's nested view.
-                    this.childNavigator = (other2.childNavigator != null) ? other2.childNavigator.Clone() : null;
-                    this.attributeIndex = other2.attributeIndex;
+                    this.childNavigator = (otherNavigator.childNavigator != null) ? otherNavigator.childNavigator.Clone() : null;
+                    this.attributeIndex = otherNavigator.attributeIndex;
                     return true;
                 }
             }

@@ -63,7 +63,7 @@ namespace Prisatro.Data
             {
                 // The cached child navigator is cloned so that moving the copy does not move the
                 // original. The XmlNode references are shared.
-                this.childNavigator = (XPathNavigator)navigator.childNavigator.Clone();
+                this.childNavigator = navigator.childNavigator.Clone();
             }
             else
             {
@@ -611,7 +611,7 @@ namespace Prisatro.Data
             if (this.node != null)
             {
                 // Create Cache the childNavigator
-                this.childNavigator = ((IXPathNavigable)this.node).CreateNavigator();
+                this.childNavigator = this.node.CreateNavigator();
                 if (childNavigator != null)
                 { // Attempt to move to child of child
                     if (childNavigator.MoveToFirstChild())
