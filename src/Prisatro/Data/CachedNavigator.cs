@@ -211,11 +211,11 @@ namespace Prisatro.Data
             }
             // A failed move records an All sentinel so that replay can report "no attributes"
             // later.
-            Item item2;
-            item2 = new Item();
-            item2.NodeType = XPathNodeType.All;
-            item2.Parent = currentItem;
-            currentItem.FirstAttribute = item2;
+            Item sentinel;
+            sentinel = new Item();
+            sentinel.NodeType = XPathNodeType.All;
+            sentinel.Parent = currentItem;
+            currentItem.FirstAttribute = sentinel;
             return false;
         }
 
@@ -263,19 +263,19 @@ namespace Prisatro.Data
                 // complete for CheckForEnds.
                 if (!baseNavigator.HasAttributes)
                 {
-                    Item item2;
-                    item2 = new Item();
-                    item2.NodeType = XPathNodeType.All;
-                    item2.Parent = item;
-                    item.FirstAttribute = item2;
+                    Item noAttributes;
+                    noAttributes = new Item();
+                    noAttributes.NodeType = XPathNodeType.All;
+                    noAttributes.Parent = item;
+                    item.FirstAttribute = noAttributes;
                 }
                 if (!baseNavigator.HasChildren)
                 {
-                    Item item3;
-                    item3 = new Item();
-                    item3.NodeType = XPathNodeType.All;
-                    item3.Parent = item;
-                    item.FirstChild = item3;
+                    Item noChildren;
+                    noChildren = new Item();
+                    noChildren.NodeType = XPathNodeType.All;
+                    noChildren.Parent = item;
+                    item.FirstChild = noChildren;
                 }
                 // This overwrites any earlier FirstChild, so a repeated uncached descent rebuilds
                 // that branch.
@@ -284,11 +284,11 @@ namespace Prisatro.Data
                 item.NamespaceURI = baseNavigator.LookupNamespace(Prefix);
                 return true;
             }
-            Item item4;
-            item4 = new Item();
-            item4.NodeType = XPathNodeType.All;
-            item4.Parent = currentItem;
-            currentItem.FirstChild = item4;
+            Item sentinel;
+            sentinel = new Item();
+            sentinel.NodeType = XPathNodeType.All;
+            sentinel.Parent = currentItem;
+            currentItem.FirstChild = sentinel;
             return false;
         }
 
@@ -340,30 +340,30 @@ namespace Prisatro.Data
                 item.Previous = currentItem;
                 if (!baseNavigator.HasAttributes)
                 {
-                    Item item2;
-                    item2 = new Item();
-                    item2.NodeType = XPathNodeType.All;
-                    item2.Parent = item;
-                    item.FirstAttribute = item2;
+                    Item noAttributes;
+                    noAttributes = new Item();
+                    noAttributes.NodeType = XPathNodeType.All;
+                    noAttributes.Parent = item;
+                    item.FirstAttribute = noAttributes;
                 }
                 if (!baseNavigator.HasChildren)
                 {
-                    Item item3;
-                    item3 = new Item();
-                    item3.NodeType = XPathNodeType.All;
-                    item3.Parent = item;
-                    item.FirstChild = item3;
+                    Item noChildren;
+                    noChildren = new Item();
+                    noChildren.NodeType = XPathNodeType.All;
+                    noChildren.Parent = item;
+                    item.FirstChild = noChildren;
                 }
                 currentItem.Next = item;
                 currentItem = item;
                 item.NamespaceURI = baseNavigator.LookupNamespace(Prefix);
                 return true;
             }
-            Item item4;
-            item4 = new Item();
-            item4.NodeType = XPathNodeType.All;
-            item4.Parent = currentItem.Parent;
-            currentItem.Next = item4;
+            Item sentinel;
+            sentinel = new Item();
+            sentinel.NodeType = XPathNodeType.All;
+            sentinel.Parent = currentItem.Parent;
+            currentItem.Next = sentinel;
             return false;
         }
 
@@ -409,11 +409,11 @@ namespace Prisatro.Data
                 item.NamespaceURI = baseNavigator.LookupNamespace(Prefix);
                 return true;
             }
-            Item item2;
-            item2 = new Item();
-            item2.NodeType = XPathNodeType.All;
-            item2.Parent = currentItem.Parent;
-            currentItem.Next = item2;
+            Item sentinel;
+            sentinel = new Item();
+            sentinel.NodeType = XPathNodeType.All;
+            sentinel.Parent = currentItem.Parent;
+            currentItem.Next = sentinel;
             return false;
         }
 
