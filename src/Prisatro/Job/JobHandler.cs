@@ -34,10 +34,10 @@ namespace Prisatro.Job
             this.Handler.Add("urn:rensatro:cryptfile.v1", new CryptFileJob());
             this.Handler.Add("urn:rensatro:webrequest.v1", new WebrequestJob());
 
-            XsltArgumentList arguments1 = new XsltArgumentList();
+            XsltArgumentList arguments = new XsltArgumentList();
             // Preset "length" parameter with the value 5, available to expressions as a variable.
-            arguments1.AddParam("length", "", 5);
-            this.jobContext = new JobContext(new NameTable(), arguments1);
+            arguments.AddParam("length", "", 5);
+            this.jobContext = new JobContext(new NameTable(), arguments);
             this.jobContext.AddNamespace("myFuncs", "http://myXPathExtensionFunctions");
 
         }
@@ -68,7 +68,6 @@ namespace Prisatro.Job
             do
             {
                 again = false;
-                int tick = Environment.TickCount;
                 XPathNavigator jobNavigator = jobsNavigator;
                 if (jobNavigator.NodeType != XPathNodeType.Comment)
                 {
@@ -113,15 +112,13 @@ namespace Prisatro.Job
                                 // the workspace root, not the source.
                                 XPathExpression expression = workspace.Compile(jobNavigator.Value.Substring(3));
                                 expression.SetContext(this.jobContext);
-                                XPathNavigator source2nav = workspace.SelectSingleNode(expression);
-                                attributes[jobNavigator.Name] = source2nav;
+                                attributes[jobNavigator.Name] = workspace.SelectSingleNode(expression);
                             }
                             else if (jobNavigator.Value.StartsWith("xn:"))
                             {
                                 XPathExpression expression = workspace.Compile(jobNavigator.Value.Substring(3));
                                 expression.SetContext(this.jobContext);
-                                XPathNodeIterator sources2nav = workspace.Select(expression);
-                                attributes[jobNavigator.Name] = sources2nav;
+                                attributes[jobNavigator.Name] = workspace.Select(expression);
                             }
                             else if (jobNavigator.Value.StartsWith("xe:"))
                             {
@@ -199,11 +196,11 @@ namespace Prisatro.Job
                                     case "rename":
                                         if (attributes["Source"] is XPathNavigator)
                                         {
-                                            IDataElement _source2 = ((XPathNavigator)attributes["Source"]).UnderlyingObject as IDataElement;
-                                            if (_source2 == null)
+                                            IDataElement _sourceElement = ((XPathNavigator)attributes["Source"]).UnderlyingObject as IDataElement;
+                                            if (_sourceElement == null)
                                             { throw new NotImplementedException("Remove-Source"); }
                                             else
-                                            { _source2.Name = attributes["Name"].ToString(); }
+                                            { _sourceElement.Name = attributes["Name"].ToString(); }
                                         }
                                         else
                                         { throw new NotImplementedException("Remove-Source"); }
@@ -231,11 +228,11 @@ namespace Prisatro.Job
                                         {
                                             if (attributes["Source"] is XPathNavigator)
                                             {
-                                                IDataElement _source2 = ((XPathNavigator)attributes["Source"]).UnderlyingObject as IDataElement;
-                                                if (_source2 == null)
+                                                IDataElement _sourceElement = ((XPathNavigator)attributes["Source"]).UnderlyingObject as IDataElement;
+                                                if (_sourceElement == null)
                                                 { throw new NotImplementedException("Remove-Source"); }
                                                 else
-                                                { _source2.Parent.RemoveChild(_source2); }
+                                                { _sourceElement.Parent.RemoveChild(_sourceElement); }
                                             }
                                             else
                                             { throw new NotImplementedException("Remove-Source"); }
@@ -250,20 +247,20 @@ namespace Prisatro.Job
                                             _source = (XPathNavigator)attributes["Source"];
                                             if (_source.UnderlyingObject is DataElement)
                                             {
-                                                DataElement _source2 = (DataElement)_source.UnderlyingObject;
-                                                if (_source2.HasAttribute(attributes["Name"].ToString()))
+                                                DataElement _sourceElement = (DataElement)_source.UnderlyingObject;
+                                                if (_sourceElement.HasAttribute(attributes["Name"].ToString()))
                                                 {
                                                     if (!attributes.GetBoolean("Overwrite", false))
                                                     {
-                                                        if (_source2.GetAttribute(attributes["Name"].ToString()).StringValue == attributes["Value"].ToString())
+                                                        if (_sourceElement.GetAttribute(attributes["Name"].ToString()).StringValue == attributes["Value"].ToString())
                                                         { continue; }
                                                         else
                                                         { throw new JobException("Set-Name already exists with different value"); }
                                                     }
-                                                    _source2.SetAttribute(attributes["Name"].ToString(), attributes["Value"]);
+                                                    _sourceElement.SetAttribute(attributes["Name"].ToString(), attributes["Value"]);
                                                 }
                                                 else
-                                                { _source2.SetAttribute(attributes["Name"].ToString(), attributes["Value"]); }
+                                                { _sourceElement.SetAttribute(attributes["Name"].ToString(), attributes["Value"]); }
                                             }
                                             else
                                             { throw new NotImplementedException("Set implements only NavElement"); }
@@ -288,12 +285,12 @@ namespace Prisatro.Job
                                                 foreach (XPathNavigator match in _sources.Cast<XPathNavigator>().Select(found => found.Clone()).ToList())
                                                 {
                                                     _source = match;
-                                                    DataElement _source2 = (DataElement)_source.UnderlyingObject;
+                                                    DataElement _sourceElement = (DataElement)_source.UnderlyingObject;
                                                     // The node is detached from the tree first, then
                                                     // reattached under the target's children.
                                                     _source.DeleteSelf();
-                                                    _source2.Parent = _parent;
-                                                    _parent.Children.Add(_source2);
+                                                    _sourceElement.Parent = _parent;
+                                                    _parent.Children.Add(_sourceElement);
                                                 }
                                             }
                                         }
@@ -352,7 +349,7 @@ namespace Prisatro.Job
                                                     else if (attributes["Source"] is XPathNavigator)
                                                     {
                                                         runWhileLoop = true;
-                                                        whileSource = (XPathNavigator)attributes["Source"];
+                                                        whileSource = attributes["Source"];
                                                     }
                                                     else
                                                     { throw new NotImplementedException("While-Source"); }
