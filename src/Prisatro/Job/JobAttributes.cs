@@ -23,10 +23,10 @@ namespace Prisatro.Job
             {
                 // Only "true" or "false" in any casing counts; any other text, such as "1" or
                 // "yes", falls back to the default.
-                string a = this[key].ToString().ToLower();
-                if (a == "true")
+                string text = this[key].ToString().ToLower();
+                if (text == "true")
                 { return true; }
-                else if (a == "false")
+                else if (text == "false")
                 { return false; }
             }
             return defaultValue;
@@ -90,10 +90,10 @@ namespace Prisatro.Job
             {
                 // A missing key yields null from the indexer, so ToString raises
                 // NullReferenceException here; that is how "not found" is detected.
-                string sS = this[key].ToString();
+                string text = this[key].ToString();
                 // An unknown name still throws ArgumentException, even when a fallback value is
                 // given.
-                return Enum.Parse(type, sS, true);
+                return Enum.Parse(type, text, true);
             }
             catch (NullReferenceException)
             {

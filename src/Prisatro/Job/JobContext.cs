@@ -61,13 +61,13 @@ namespace Prisatro.Job
         public override bool PreserveWhitespace(XPathNavigator node)
         {
             // Convert.ToBoolean of a null string gives false, so whitespace is never preserved.
-            return Convert.ToBoolean((string)null);
+            return Convert.ToBoolean(null);
         }
 
         public override int CompareDocument(string baseUri, string nextbaseUri)
         {
             // Convert.ToInt32 of a null string gives 0, so all documents compare as equal.
-            return Convert.ToInt32((string)null);
+            return Convert.ToInt32(null);
         }
 
         public override bool Whitespace
