@@ -28,9 +28,9 @@ namespace Prisatro.Job
                DataElement folder = attributes.GetObject<DataElement>("Base");
                // If "Base" is already a stream, it is opened itself. Name and Path are checked
                // only when a new DiskFile has to be made.
-               IDataStream cryptFile = folder as IDataStream;
+               IDataStream file = folder as IDataStream;
 
-               if (cryptFile == null)
+               if (file == null)
                {
                   if (!(attributes["Name"] is string))
                      throw new JobException("GenericFileJob-Create-Name is not String");
@@ -38,13 +38,13 @@ namespace Prisatro.Job
                   if (!(attributes["Path"] is string))
                      throw new JobException("GenericFileJob-Create-Path is not String");
 
-                  cryptFile = new DiskFile(attributes.GetString("Name"), attributes.GetString("Path"), (string[])null, folder);
-                  folder.AddChild(cryptFile);
+                  file = new DiskFile(attributes.GetString("Name"), attributes.GetString("Path"), null, folder);
+                  folder.AddChild(file);
                }
 
-               cryptFile.Open();
+               file.Open();
 
-               attributes["Base"] = cryptFile;
+               attributes["Base"] = file;
             }
             break;
 
@@ -61,19 +61,19 @@ namespace Prisatro.Job
                string path=attributes.GetString("Path","Memory");
                DataElement folder = attributes.GetObject<DataElement>("Base");
 
-               IDataStream cryptFile;
+               IDataStream file;
                if (path=="Memory")
-                  cryptFile = new MemoryFile(attributes.GetString("Name"), "", null, folder);
+                  file = new MemoryFile(attributes.GetString("Name"), "", null, folder);
                else
-                  cryptFile = new DiskFile(attributes.GetString("Name"), path, (string[])null,folder);
+                  file = new DiskFile(attributes.GetString("Name"), path, null,folder);
 
                // The file is created before it is added, so if Create throws, the folder gets no
                // child.
-               cryptFile.Create();
+               file.Create();
                
-               folder.AddChild(cryptFile);
+               folder.AddChild(file);
                
-               attributes["Base"] = cryptFile;
+               attributes["Base"] = file;
             }
             break;
 
@@ -82,9 +82,9 @@ namespace Prisatro.Job
             case "EndCreate":
             case "Close":
             {
-               IDataStream cryptFile = attributes.GetObject<IDataStream>("Base");
+               IDataStream file = attributes.GetObject<IDataStream>("Base");
 
-               cryptFile.Close();
+               file.Close();
             }
             break;
 
@@ -99,8 +99,8 @@ namespace Prisatro.Job
                     }
                     if (baseObject is IDataFile)
                     {
-                        IDataFile cryptFile = attributes.GetObject<IDataFile>("Base");
-                        cryptFile.Delete();
+                        IDataFile file = attributes.GetObject<IDataFile>("Base");
+                        file.Delete();
                     }
                     else if (attributes["Path"] is string)
                     {
@@ -116,9 +116,9 @@ namespace Prisatro.Job
 
              case "Crc32":
                 {
-                    IDataStream cryptFile = attributes.GetObject<IDataStream>("Base");
+                    IDataStream file = attributes.GetObject<IDataStream>("Base");
 
-                    Stream stream = cryptFile.Stream;
+                    Stream stream = file.Stream;
 
                     // Rewinding first makes the checksum cover the whole stream, wherever its
                     // position was. Rewinding again leaves it at the start for the next step. Both
@@ -127,7 +127,7 @@ namespace Prisatro.Job
                     uint crc32 = CRC32.Default.GetFromStream(stream);
                     stream.Seek(0, SeekOrigin.Begin);
 
-                    cryptFile.SetAttribute("Crc32", crc32);
+                    file.SetAttribute("Crc32", crc32);
                 }
                 break;
 

@@ -29,7 +29,7 @@ namespace Prisatro.Job
 
                DataElement parent = attributes.GetObject<DataElement>("Base");
 
-               DiskFolder folder = new DiskFolder(attributes.GetString("Name"), attributes.GetString("Directory"), (string[])null, parent);
+               DiskFolder folder = new DiskFolder(attributes.GetString("Name"), attributes.GetString("Directory"), null, parent);
                parent.AddChild(folder);
 
                // The new folder becomes "Base" so that a later AddDirectory receives a DiskFolder.
