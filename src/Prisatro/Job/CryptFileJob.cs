@@ -31,8 +31,8 @@ namespace Prisatro.Job
                Prisatro.Data.IDataElement folder = attributes.GetObject<IDataElement>("Base");
                CryptAlgorithm algorithm = attributes.GetEnum("Algorithm", CryptAlgorithm.NotSet);
                bool inverse = attributes.GetBoolean("Inverse");
-               string name1 = attributes.GetString("Name");
-               CryptFile cryptFile = new CryptFile(name1, folder, algorithm, inverse, cachePath);
+               string fileName = attributes.GetString("Name");
+               CryptFile cryptFile = new CryptFile(fileName, folder, algorithm, inverse, cachePath);
                cryptFile.Open();
                folder.AddChild(cryptFile);
                // Replacing "Base" is required: EndOpen and EndCreate read "Base" as a CryptFile
@@ -54,9 +54,9 @@ namespace Prisatro.Job
                string cachePath = attributes.GetString("CachePath");
                Prisatro.Data.IDataElement folder = attributes.GetObject<IDataElement>("Base");
                CryptAlgorithm algorithm = attributes.GetEnum("Algorithm", CryptAlgorithm.NotSet);
-               string name1 = attributes.GetString("Name");
+               string fileName = attributes.GetString("Name");
                // Create always passes false for inverse. Any "Inverse" attribute is ignored here.
-               CryptFile cryptFile = new CryptFile(name1, folder, algorithm, false, cachePath);
+               CryptFile cryptFile = new CryptFile(fileName, folder, algorithm, false, cachePath);
                cryptFile.Create();
                folder.AddChild(cryptFile);
                attributes["Base"] = cryptFile;

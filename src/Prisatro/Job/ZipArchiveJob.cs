@@ -45,8 +45,6 @@ namespace Prisatro.Job
             DiskFolder              folder;
             DiskFolder              subfolder;
             DiskFile                file;
-            DiskFile                file2;
-            DiskFile                file3;
 
             switch (name)
             {
@@ -126,20 +124,19 @@ namespace Prisatro.Job
                 case "AddFile":
                     zipArchive = attributes.GetObject<ZipArchive>("Base", null);
                     file = attributes.GetObject<DiskFile>("File", null);
-                    // The file is passed as IDataFile, which selects that overload of AddFile.
-                    zipArchive.AddFile((IDataFile)file);
+                    zipArchive.AddFile(file);
                     break;
 
                 case "AddFileFromFolder":
                     zipArchive = attributes.GetObject<ZipArchive>("Base", null);
-                    file2 = attributes.GetObject<DiskFile>("File", null);
-                    zipArchive.AddFileFromFolder(file2);
+                    file = attributes.GetObject<DiskFile>("File", null);
+                    zipArchive.AddFileFromFolder(file);
                     break;
 
                 case "AddFileFromSubFolder":
                     zipArchive = attributes.GetObject<ZipArchive>("Base", null);
-                    file3 = attributes.GetObject<DiskFile>("File", null);
-                    zipArchive.AddFileFromSubFolder(file3);
+                    file = attributes.GetObject<DiskFile>("File", null);
+                    zipArchive.AddFileFromSubFolder(file);
                     break;
 
                 default:
